@@ -8,6 +8,6 @@ public sealed record NexusMachineConnection(
     string TimeUri,
     string VectorUri,
     string AdminUrl,
-    string Thumbprint,
-    string? Spiffe,
+    string OperatorThumbprint,
+    string? OperatorSpiffe,
     IReadOnlyDictionary<string, string> Planes);

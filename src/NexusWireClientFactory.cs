@@ -41,7 +41,7 @@ public static class NexusWireClientFactory
         // its CA file is used for the preflight.
         var validator = material is null
             ? WireTlsValidatorFactory.CreateFromEnvironment()
-            : WireTlsValidatorFactory.CreateFromCaFile(material.CaCertificateFile);
+            : WireTlsValidatorFactory.CreateFromCaFile(material.CaCertificatePath);
 
         // The address is resolved before the preflight, but the preflight checks the parsed host
         // and port, not the resolved address.
