@@ -2,18 +2,37 @@
 namespace Lorrovex.Nexus.StandIn;
 
 using System.Collections.Concurrent;
+using System.Security.Cryptography.X509Certificates;
 using Grpc.Core;
 using Lorrovex.Nexus.Wire.V1;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
+using Microsoft.AspNetCore.Server.Kestrel.Https;
 
 public static partial class NexusStandIn
 {
-    /// <summary>The stand-in's web application, ready to run or start.</summary>
+    /// <summary>
+    /// The stand-in's web application, ready to run or start. Given <c>--ServerCertificate</c>,
+    /// <c>--ServerKey</c> and <c>--ClientCa</c> (PEM files), its https endpoints present that
+    /// certificate and require a client certificate issued by that CA.
+    /// </summary>
     public static WebApplication Build(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
+        var serverCertificate = builder.Configuration["ServerCertificate"];
         builder.WebHost.ConfigureKestrel(kestrel =>
-            kestrel.ConfigureEndpointDefaults(endpoint => endpoint.Protocols = HttpProtocols.Http2));
+        {
+            kestrel.ConfigureEndpointDefaults(endpoint => endpoint.Protocols = HttpProtocols.Http2);
+            if (serverCertificate is not null)
+            {
+                var clientCa = X509Certificate2.CreateFromPemFile(builder.Configuration["ClientCa"]!);
+                kestrel.ConfigureHttpsDefaults(https =>
+                {
+                    https.ServerCertificate = X509Certificate2.CreateFromPemFile(serverCertificate, builder.Configuration["ServerKey"]);
+                    https.ClientCertificateMode = ClientCertificateMode.RequireCertificate;
+                    https.ClientCertificateValidation = (certificate, _, _) => IsIssuedBy(certificate, clientCa);
+                });
+            }
+        });
         builder.Services.AddGrpc();
         builder.Services.AddSingleton(typeof(PerDatabase<>));
 
@@ -24,6 +43,15 @@ public static partial class NexusStandIn
         MapTime(app);
         MapVector(app);
         return app;
+    }
+
+    static bool IsIssuedBy(X509Certificate2 certificate, X509Certificate2 ca)
+    {
+        using var chain = new X509Chain();
+        chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+        chain.ChainPolicy.CustomTrustStore.Add(ca);
+        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+        return chain.Build(certificate);
     }
 
     static partial void MapDocument(WebApplication app);
