@@ -39,7 +39,8 @@ sealed class TimeEngineStandIn(PerDatabase<TimeStore> stores) : NexusTimeEngineS
     /// <summary>
     /// The stand-in keeps no files: the primary path names the database's in-memory store and its
     /// length is that of the samples (16 bytes each) and events (their wire size) it holds. Writes
-    /// apply at once, so there is no WAL (empty path, 0 bytes), and no series cap (0).
+    /// apply at once, so there is no WAL (empty path, 0 bytes); there is no series cap (0), and
+    /// both formats are the stand-in's version 1.
     /// </summary>
     public override Task<TimeDoctorResponse> Doctor(TimeDoctorRequest request, ServerCallContext context)
     {

@@ -157,14 +157,15 @@ sealed class VectorEngineStandIn(PerDatabase<VectorStore> stores) : NexusVectorE
 
     /// <summary>The stand-in has no approximate index: this runs the exact search, prefiltered.</summary>
     public override Task<SearchVectorResponse> SearchAnn(SearchVectorAnnRequest request, ServerCallContext context) =>
-        Locked(request.DatabaseName, store =>
+        SearchExact(new SearchVectorExactRequest
         {
-            var collection = CollectionOf(store, request.CollectionName);
-            return new SearchVectorResponse
-            {
-                Hits = { Rank(collection, PointsOf(store, collection, request.Filter), request.Query).Take(request.K).ToList() },
-            };
-        });
+            DatabaseName = request.DatabaseName,
+            CollectionName = request.CollectionName,
+            K = request.K,
+            Filter = request.Filter,
+            Strategy = "prefilter",
+            Query = { request.Query },
+        }, context);
 
     /// <summary>Points with a sparse vector, by the dot product of their terms with the query's, highest first.</summary>
     public override Task<SearchVectorResponse> SearchSparse(SearchVectorSparseRequest request, ServerCallContext context) =>
