@@ -10,6 +10,7 @@ using Grpc.Net.Client;
 using Lorrovex.Nexus.Abstractions;
 using Lorrovex.Nexus.Wire.V1;
 
+using LorrovexDb;
 using LorrovexWire;
 
 using Robotico.Result;

@@ -372,6 +372,8 @@ public sealed class NexusRemoteLorrovexEngineWriteSession : ILorrovexEngineWrite
     /// </summary>
     public void ReleaseWriteTransaction(ulong txnId = 0) => _released = true;
 
+    public void Dispose() => ReleaseWriteTransaction();
+
     /// <summary>
     /// Nothing is held locally that would need updating after a commit.
     /// </summary>

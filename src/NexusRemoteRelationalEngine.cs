@@ -7,7 +7,6 @@ using Lorrovex.Nexus.Abstractions;
 using Lorrovex.Nexus.Wire.V1;
 using LorrovexDb;
 using LorrovexDb.Ram;
-using LorrovexDb.Relational.Core;
 using Robotico.Result;
 using Robotico.Result.Errors;
 
