@@ -416,7 +416,6 @@ public sealed class RelationalEngineStandIn(PerDatabase<RelationalStore> stores)
     static bool InRange(WireRow row, uint ordinal, long minInclusive, long maxInclusive) =>
         Int32At(row, ordinal) is var value && value >= minInclusive && value <= maxInclusive;
 
-    /// <summary>No filter keeps every row.</summary>
     static bool Keeps(WireRowFilterSpec? where, WireRow row) =>
         where is null || InRange(row, where.FieldOrdinal, where.MinInclusive, where.MaxInclusive);
 
@@ -446,7 +445,6 @@ public sealed class RelationalEngineStandIn(PerDatabase<RelationalStore> stores)
             return true;
         });
 
-    /// <summary>A flat run of ints as rows of colCount cells.</summary>
     static List<WireCell[]> Int32Rows(RepeatedField<int> flat, int colCount) =>
         colCount > 0 && flat.Count % colCount == 0
             ? [.. flat.Chunk(colCount).Select(row => row.Select(Int32Cell).ToArray())]

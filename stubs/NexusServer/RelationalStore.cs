@@ -31,7 +31,16 @@ public sealed class RelationalStore
     ulong _lastSnapshotId;
 
     /// <summary>Every type as the latest commit holds it.</summary>
-    public Tables Latest => Volatile.Read(ref _tables);
+    public Tables Latest
+    {
+        get
+        {
+            lock (_gate)
+            {
+                return _tables;
+            }
+        }
+    }
 
     public ulong BeginSnapshot()
     {
