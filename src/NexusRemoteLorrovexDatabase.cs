@@ -452,7 +452,7 @@ public sealed class NexusRemoteLorrovexDatabase : ILorrovexDatabase
     /// call.
     /// </summary>
     public IObservable<LorrovexJournalReplicationCommitNotice> JournalCommits =>
-        new JournalReplicationCommitNoticeObservable(CommittedDurableWrites);
+        new LorrovexDocsToJournalReplicationCommitNoticeObservable(CommittedDurableWrites);
 
     /// <summary>
     /// Only BeginTransaction is used here, and on this link it always throws, so the work delegate
