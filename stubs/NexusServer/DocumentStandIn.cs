@@ -23,7 +23,7 @@ public sealed class DocumentEngineStandIn(PerDatabase<DocumentStore> databases)
     : NexusDocumentEngineService.NexusDocumentEngineServiceBase
 {
     public override Task<DocumentPingResponse> Ping(DocumentPingRequest r, ServerCallContext c) =>
-        Answer(() => new DocumentPingResponse { EngineVersion = "stand-in " + typeof(DocumentStore).Assembly.GetName().Version });
+        Answer(() => new DocumentPingResponse { EngineVersion = "stand-in" });
 
     public override Task<DocumentStatusResponse> UpsertDocument(DocumentUpsertRequest r, ServerCallContext c) =>
         Write(c, Put("upsert", r.CollectionName, r.DocumentId, Encoding.UTF8.GetBytes(r.JsonBody)));
@@ -63,7 +63,7 @@ public sealed class DocumentEngineStandIn(PerDatabase<DocumentStore> databases)
             Op.UpsertUtf8 => Put("upsert", o.CollectionName, o.DocumentId, o.UpsertUtf8.ToByteArray()),
             Op.Delete => Delete(o.CollectionName, o.DocumentId),
             Op.Increment => Increment(o.CollectionName, o.DocumentId, o.Increment.FieldName, o.Increment.Delta),
-            _ => throw new DocumentWireError("INVALID_ARGUMENT", "a write operation names no change"),
+            _ => throw new DocumentWireError("INVALID_ARGUMENT", "an operation names no change"),
         })]);
 
     public override Task<DocumentStatusResponse> EnsureCollection(DocumentEnsureCollectionRequest r, ServerCallContext c) =>
@@ -79,7 +79,7 @@ public sealed class DocumentEngineStandIn(PerDatabase<DocumentStore> databases)
 
     public override Task<DocumentStatusResponse> RegisterCompoundIndex(DocumentRegisterCompoundIndexRequest r, ServerCallContext c) =>
         Done(() => Db(c).EnsureCollection(r.CollectionName,
-            [$"{r.EqField},{(r.SortDescending ? "-" : string.Empty)}{r.SortField}"]));
+            [$"{r.EqField},{(r.SortDescending ? "-" : "")}{r.SortField}"]));
 
     public override Task<DocumentStatusResponse> AdvanceSchemaVersion(DocumentAdvanceSchemaVersionRequest r, ServerCallContext c) =>
         Done(() => Db(c).AdvanceSchemaVersion(r.NewVersion));
@@ -159,7 +159,7 @@ public sealed class DocumentEngineStandIn(PerDatabase<DocumentStore> databases)
         Answer(() => new DocumentSumInt64FieldBySecondaryIndexResponse
         {
             Sum = Db(c).Matching(r.CollectionName, r.IndexFieldName, r.Query)
-                .Sum(d => Int64Field(d.Document, r.SumFieldName) ?? 0),
+                .Sum(d => Int64(d.Document, r.SumFieldName) ?? 0),
         });
 
     public override Task<DocumentFindSecondaryIndexIdsOrderedByInt64FieldResponse> FindSecondaryIndexIdsOrderedByInt64Field(DocumentFindSecondaryIndexIdsOrderedByInt64FieldRequest r, ServerCallContext c) =>
@@ -168,7 +168,7 @@ public sealed class DocumentEngineStandIn(PerDatabase<DocumentStore> databases)
             DocumentIds =
             {
                 Page(Db(c).Matching(r.CollectionName, r.IndexFieldName, r.Query)
-                    .Select(d => (d.Id, Key: Int64Field(d.Document, r.OrderByFieldName)))
+                    .Select(d => (d.Id, Key: Int64(d.Document, r.OrderByFieldName)))
                     .Where(d => d.Key is not null)
                     .OrderBy(d => d.Key).ThenBy(d => d.Id, StringComparer.Ordinal)
                     .Select(d => d.Id), r.Descending, r.Skip, r.Limit),
@@ -222,7 +222,7 @@ public sealed class DocumentEngineStandIn(PerDatabase<DocumentStore> databases)
     public override Task<DocumentStatusResponse> ReleaseReadEpoch(DocumentReleaseReadEpochRequest r, ServerCallContext c) =>
         Done(() => Db(c).ReleaseReadEpoch(r.EpochId));
 
-    /// <summary>The stand-in keeps no expiry on documents: none has expired, none is deleted.</summary>
+    /// <summary>Documents carry no expiry in the stand-in: none is deleted.</summary>
     public override Task<DocumentVacuumExpiredDocumentsResponse> VacuumExpiredDocuments(DocumentVacuumExpiredDocumentsRequest r, ServerCallContext c) =>
         Answer(() => new DocumentVacuumExpiredDocumentsResponse { DeletedCount = 0 });
 
@@ -244,15 +244,12 @@ public sealed class DocumentEngineStandIn(PerDatabase<DocumentStore> databases)
     public override Task SubscribePersistenceNotices(DocumentSubscribeObservablesRequest r, IServerStreamWriter<DocumentPersistenceNoticeWire> stream, ServerCallContext c) =>
         Tail(Db(c), s => s.PersistenceNotices, 0, stream, c);
 
-    /// <summary>
-    /// The changes of a collection of the named database (else the call's): its last tail_limit
-    /// changes, then each new one, looked for every poll_interval_ms.
-    /// </summary>
+    /// <summary>A collection's changes in the named database (else the call's): the last tail_limit, then each new one.</summary>
     public override Task SubscribeChangeFeed(DocumentSubscribeChangeFeedRequest r, IServerStreamWriter<DocumentChangeFeedEventWire> stream, ServerCallContext c) =>
         Tail(r.DatabaseName.Length > 0 ? databases.For(r.DatabaseName) : Db(c), s => s.Changes(r.CollectionName), r.TailLimit,
-            stream, c, r.PollIntervalMs > 0 ? r.PollIntervalMs : 250);
+            stream, c, pollMs: r.PollIntervalMs > 0 ? r.PollIntervalMs : 250);
 
-    /// <summary>Writes a log's last <paramref name="back"/> entries, then each new one, until the call ends.</summary>
+    /// <summary>Writes a log's last <paramref name="back"/> entries, then polls for new ones until the call ends.</summary>
     static async Task Tail<T>(DocumentStore store, Func<DocumentStore, List<T>> log, int back, IServerStreamWriter<T> stream, ServerCallContext c, int pollMs = 20)
     {
         int? next = null;
@@ -273,21 +270,18 @@ public sealed class DocumentEngineStandIn(PerDatabase<DocumentStore> databases)
         }
     }
 
-    static long? Int64Field(JsonElement document, string field) =>
-        document.TryGetProperty(field, out var value) ? Int64(value) : null;
-
-    /// <summary>The requested fields that hold an Int64, a Boolean or a string; null without the document.</summary>
+    /// <summary>The fields holding an Int64, a Boolean or a string; null without the document.</summary>
     List<DocumentProjectedFieldWire>? Project(ServerCallContext c, string collection, string id, IEnumerable<string> fields) =>
         Db(c).Read(0, collection, d => d.GetValueOrDefault(id)) is { } bytes && JsonSerializer.Deserialize<JsonElement>(bytes) is var document
             ? [.. fields.Select(field => Projected(field, document)).OfType<DocumentProjectedFieldWire>()]
             : null;
 
     static DocumentProjectedFieldWire? Projected(string field, JsonElement document) =>
-        (document.TryGetProperty(field, out var value) ? value : default) switch
+        (document.TryGetProperty(field, out var value) ? value.ValueKind : default) switch
         {
-            _ when Int64(value) is { } number => new() { FieldName = field, Int64Value = number },
-            { ValueKind: JsonValueKind.True or JsonValueKind.False } => new() { FieldName = field, BoolValue = value.GetBoolean() },
-            { ValueKind: JsonValueKind.String } => new() { FieldName = field, StringValue = value.GetString() },
+            JsonValueKind.Number when Int64(document, field) is { } number => new() { FieldName = field, Int64Value = number },
+            JsonValueKind.True or JsonValueKind.False => new() { FieldName = field, BoolValue = value.GetBoolean() },
+            JsonValueKind.String => new() { FieldName = field, StringValue = value.GetString() },
             _ => null,
         };
 

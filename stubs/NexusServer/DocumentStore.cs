@@ -7,7 +7,7 @@ using System.Text.Json.Nodes;
 using Lorrovex.Nexus.Wire.V1;
 using Kind = Lorrovex.Nexus.Wire.V1.DocumentIndexedFieldQueryWire.KindOneofCase;
 
-/// <summary>A refused request; the service answers it with this code and message.</summary>
+/// <summary>A refused request, answered with its code and message.</summary>
 public sealed class DocumentWireError(string code, string message) : Exception(message)
 {
     public string Code { get; } = code;
@@ -116,9 +116,8 @@ public sealed class DocumentStore
     });
 
     /// <summary>
-    /// Creates the collection, adds indexes (a field, or <c>eq,sort</c> / <c>eq,-sort</c> when compound)
-    /// and inserts an absent sample. There is no index structure: queries scan; an index makes its
-    /// (first) field queryable.
+    /// Creates the collection, adds indexes (a field, or <c>eq,sort</c> / <c>eq,-sort</c>) and inserts an
+    /// absent sample. Queries scan: an index only makes its (first) field queryable.
     /// </summary>
     public void EnsureCollection(string collection, IEnumerable<string> indexNames, DocumentWrite? sample = null) => Locked(() =>
     {
@@ -149,15 +148,19 @@ public sealed class DocumentStore
         return read(documents.GetValueOrDefault(collection) ?? []);
     });
 
-    public List<(string Id, JsonElement Document)> Matching(string collection, string field, DocumentIndexedFieldQueryWire? query)
+    public List<(string Id, JsonElement Document)> Matching(string collection, string field, DocumentIndexedFieldQueryWire? query) => Locked(() =>
     {
-        RequireIndex(collection, field);
+        if (!_indexes.GetValueOrDefault(collection, []).Any(name => name == field || name.StartsWith(field + ",", StringComparison.Ordinal)))
+        {
+            throw new DocumentWireError("NOT_FOUND", $"no index on {collection}.{field}");
+        }
+
         RequireCondition(query);
         return Read(0, collection, documents => documents
             .Select(d => (d.Key, JsonSerializer.Deserialize<JsonElement>(d.Value)))
             .Where(d => Matches(d.Item2, field, query!))
             .ToList());
-    }
+    });
 
     public static DocumentIndexedFieldQueryWire RequireCondition(DocumentIndexedFieldQueryWire? query) =>
         query is { KindCase: not Kind.None } ? query
@@ -166,22 +169,13 @@ public sealed class DocumentStore
     public static bool Matches(JsonElement document, string field, DocumentIndexedFieldQueryWire query) =>
         document.TryGetProperty(field, out var value) && query.KindCase switch
         {
-            Kind.EqualToJsonString =>
-                value.ValueKind == JsonValueKind.String && value.GetString() == query.EqualToJsonString,
-            Kind.EqualToInt64 => Int64(value) == query.EqualToInt64,
-            _ => Int64(value) is { } number && number >= query.RangeInt64.MinInclusive && number < query.RangeInt64.MaxExclusive,
+            Kind.EqualToJsonString => value.ValueKind == JsonValueKind.String && value.GetString() == query.EqualToJsonString,
+            Kind.EqualToInt64 => Int64(document, field) == query.EqualToInt64,
+            _ => Int64(document, field) is { } number && number >= query.RangeInt64.MinInclusive && number < query.RangeInt64.MaxExclusive,
         };
 
-    public static long? Int64(JsonElement value) =>
-        value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var number) ? number : null;
-
-    public void RequireIndex(string collection, string field) => Locked(() =>
-    {
-        if (!_indexes.GetValueOrDefault(collection, []).Any(name => name == field || name.StartsWith(field + ",", StringComparison.Ordinal)))
-        {
-            throw new DocumentWireError("NOT_FOUND", $"no index on {collection}.{field}");
-        }
-    });
+    public static long? Int64(JsonElement document, string field) =>
+        document.TryGetProperty(field, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var number) ? number : null;
 
     public DocumentGetCatalogSnapshotResponse Catalog() => Locked(() => new DocumentGetCatalogSnapshotResponse
     {
