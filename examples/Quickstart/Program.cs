@@ -5,17 +5,17 @@ using System.Text.Json;
 using Lorrovex.Nexus.Abstractions;
 using Lorrovex.Nexus.Wire.Clients;
 using LorrovexDb;
+using LorrovexDocs;
 using Robotico.Result;
 
 var hostPort = args.Length > 0 ? args[0] : "127.0.0.1:50051";
 const string database = "quickstart";
 
-using (var documents = Ok(NexusWireClientFactory.ConnectDocumentDatabase($"nexus+document://{hostPort}/{database}")))
-{
-    var notes = documents.GetCollection("notes");
-    notes.Insert("n1", JsonDocument.Parse("""{"text":"hello, nexus"}""").RootElement);
-    Console.WriteLine($"document:   {notes.TryGetById("n1")}");
-}
+var documents = Ok(NexusWireClientFactory.ConnectDocumentDatabase($"nexus+document://{hostPort}/{database}"));
+var notes = (ILorrovexKeyValueCollection)documents.GetCollection("notes");
+notes.Put("n1", JsonDocument.Parse("""{"text":"hello, nexus"}""").RootElement);
+Console.WriteLine($"document:   {notes.Get("n1")}");
+documents.Dispose();
 
 using (var relational = Ok(NexusRemoteLorrovexRelationalHost.Connect($"nexus+relational://{hostPort}/{database}")))
 {

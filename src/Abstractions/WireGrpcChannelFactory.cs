@@ -23,7 +23,7 @@ public static class WireGrpcChannelFactory
         var transport = new SocketsHttpHandler();
         if (material is not null)
         {
-            var ca = X509Certificate2.CreateFromPemFile(material.CaCertificatePath);
+            var ca = X509Certificate2.CreateFromPem(File.ReadAllText(material.CaCertificatePath));
             transport.SslOptions.ClientCertificates =
                 [X509Certificate2.CreateFromPemFile(material.ClientCertificatePath, material.ClientKeyPath)];
             transport.SslOptions.RemoteCertificateValidationCallback =

@@ -10,15 +10,6 @@ using static DocumentStore;
 using Op = Lorrovex.Nexus.Wire.V1.DocumentWriteOperationWire.OpOneofCase;
 using static WireStatus;
 
-public static partial class NexusStandIn
-{
-    static partial void MapDocument(WebApplication app)
-    {
-        app.MapGrpcService<DocumentEngineStandIn>();
-        app.MapGrpcService<DocumentReplicationStandIn>();
-    }
-}
-
 public sealed class DocumentEngineStandIn(PerDatabase<DocumentStore> databases)
     : NexusDocumentEngineService.NexusDocumentEngineServiceBase
 {

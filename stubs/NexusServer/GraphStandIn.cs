@@ -7,11 +7,6 @@ using System.Text.RegularExpressions;
 using Grpc.Core;
 using Lorrovex.Nexus.Wire.V1;
 
-public static partial class NexusStandIn
-{
-    static partial void MapGraph(WebApplication app) => app.MapGrpcService<GraphEngineStandIn>();
-}
-
 /// <summary>The graph of one database; the service locks it around every read and write.</summary>
 sealed class GraphStore
 {

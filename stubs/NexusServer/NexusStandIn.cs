@@ -8,7 +8,7 @@ using Lorrovex.Nexus.Wire.V1;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.AspNetCore.Server.Kestrel.Https;
 
-public static partial class NexusStandIn
+public static class NexusStandIn
 {
     /// <summary>
     /// The stand-in's web application, ready to run or start. Given <c>--ServerCertificate</c>,
@@ -24,7 +24,7 @@ public static partial class NexusStandIn
             kestrel.ConfigureEndpointDefaults(endpoint => endpoint.Protocols = HttpProtocols.Http2);
             if (serverCertificate is not null)
             {
-                var clientCa = X509Certificate2.CreateFromPemFile(builder.Configuration["ClientCa"]!);
+                var clientCa = X509Certificate2.CreateFromPem(File.ReadAllText(builder.Configuration["ClientCa"]!));
                 kestrel.ConfigureHttpsDefaults(https =>
                 {
                     https.ServerCertificate = X509Certificate2.CreateFromPemFile(serverCertificate, builder.Configuration["ServerKey"]);
@@ -37,11 +37,13 @@ public static partial class NexusStandIn
         builder.Services.AddSingleton(typeof(PerDatabase<>));
 
         var app = builder.Build();
-        MapDocument(app);
-        MapRelational(app);
-        MapGraph(app);
-        MapTime(app);
-        MapVector(app);
+        app.MapGrpcService<DocumentEngineStandIn>();
+        app.MapGrpcService<DocumentReplicationStandIn>();
+        app.MapGrpcService<RelationalEngineStandIn>();
+        app.MapGrpcService<RelationalReplicationStandIn>();
+        app.MapGrpcService<GraphEngineStandIn>();
+        app.MapGrpcService<TimeEngineStandIn>();
+        app.MapGrpcService<VectorEngineStandIn>();
         return app;
     }
 
@@ -53,12 +55,6 @@ public static partial class NexusStandIn
         chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
         return chain.Build(certificate);
     }
-
-    static partial void MapDocument(WebApplication app);
-    static partial void MapRelational(WebApplication app);
-    static partial void MapGraph(WebApplication app);
-    static partial void MapTime(WebApplication app);
-    static partial void MapVector(WebApplication app);
 }
 
 /// <summary>One store of type <typeparamref name="TStore"/> per database name, for the life of the host.</summary>

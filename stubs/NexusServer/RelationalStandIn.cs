@@ -9,15 +9,6 @@ using Grpc.Core;
 using Lorrovex.Nexus.Wire.V1;
 using LorrovexWire;
 
-public static partial class NexusStandIn
-{
-    static partial void MapRelational(WebApplication app)
-    {
-        app.MapGrpcService<RelationalEngineStandIn>();
-        app.MapGrpcService<RelationalReplicationStandIn>();
-    }
-}
-
 /// <summary>
 /// The relational engine over a <see cref="RelationalStore"/> per database. Writes apply at once:
 /// the client sends no transaction id, and its commit and abort make no call. A request whose

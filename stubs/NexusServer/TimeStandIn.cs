@@ -7,11 +7,6 @@ using System.Text.RegularExpressions;
 using Grpc.Core;
 using Lorrovex.Nexus.Wire.V1;
 
-public static partial class NexusStandIn
-{
-    static partial void MapTime(WebApplication app) => app.MapGrpcService<TimeEngineStandIn>();
-}
-
 /// <summary>The series and event tables of one database; a series or table id is its index + 1.</summary>
 sealed class TimeStore
 {

@@ -6,11 +6,6 @@ using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
 using Lorrovex.Nexus.Wire.V1;
 
-public static partial class NexusStandIn
-{
-    static partial void MapVector(WebApplication app) => app.MapGrpcService<VectorEngineStandIn>();
-}
-
 /// <summary>The collections (id = index + 1) and points (ids unique in the database) of one database.</summary>
 sealed class VectorStore
 {

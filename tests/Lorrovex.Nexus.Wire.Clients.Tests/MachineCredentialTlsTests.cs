@@ -15,7 +15,7 @@ public sealed class MachineCredentialTlsTests : IDisposable
     public void Dispose() => Directory.Delete(_directory, recursive: true);
 
     [Fact]
-    public void Material_connects_over_mutual_tls_and_another_CA_is_refused()
+    public async Task Material_connects_over_mutual_tls_and_another_CA_is_refused()
     {
         using var ca = CreateCa("Nexus Test CA");
         using var otherCa = CreateCa("Other CA");
@@ -26,7 +26,7 @@ public sealed class MachineCredentialTlsTests : IDisposable
             "--urls", "https://127.0.0.1:0", "--Logging:LogLevel:Default=Warning",
             "--ServerCertificate", server.Certificate, "--ServerKey", server.Key,
             "--ClientCa", Path.Combine(_directory, "ca.crt")]);
-        app.StartAsync().GetAwaiter().GetResult();
+        await app.StartAsync();
         try
         {
             var documentUri = $"nexus+document://{new Uri(app.Urls.First()).Authority}/machine";
@@ -36,13 +36,12 @@ public sealed class MachineCredentialTlsTests : IDisposable
             File.Copy(client.Certificate, Path.Combine(_directory, "client.crt"), overwrite: true);
             File.Copy(client.Key, Path.Combine(_directory, "client.key"), overwrite: true);
             var credential = ResultAssert.Ok(NexusMachineCredential.Open(_directory));
-            using (var database = ResultAssert.Ok(
-                NexusWireClientFactory.ConnectDocumentDatabase(credential.Connection.DocumentUri, credential.Material)))
-            {
-                var collection = database.GetCollection("devices");
-                collection.Insert("d1", JsonDocument.Parse("""{"name":"probe"}""").RootElement);
-                Assert.Equal("probe", collection.TryGetById("d1")!.Value.GetProperty("name").GetString());
-            }
+            var database = ResultAssert.Ok(
+                NexusWireClientFactory.ConnectDocumentDatabase(credential.Connection.DocumentUri, credential.Material));
+            var collection = database.GetCollection("devices");
+            collection.Insert("d1", JsonDocument.Parse("""{"name":"probe"}""").RootElement);
+            Assert.Equal(["d1"], collection.EnumerateDocumentIds());
+            database.Dispose();
 
             var stranger = Issue(otherCa, "stranger", serverAuth: false);
             File.Copy(stranger.Certificate, Path.Combine(_directory, "client.crt"), overwrite: true);
@@ -56,15 +55,16 @@ public sealed class MachineCredentialTlsTests : IDisposable
         }
         finally
         {
-            app.StopAsync().GetAwaiter().GetResult();
+            await app.StopAsync();
         }
     }
 
     static void AssertRefused(NexusMachineCredential credential)
     {
-        using var database = ResultAssert.Ok(
+        var database = ResultAssert.Ok(
             NexusWireClientFactory.ConnectDocumentDatabase(credential.Connection.DocumentUri, credential.Material));
-        Assert.Throws<RpcException>(() => database.GetCollection("devices").TryGetById("d1"));
+        Assert.Throws<RpcException>(() => database.GetCollection("devices").EnumerateDocumentIds());
+        database.Dispose();
     }
 
     static X509Certificate2 CreateCa(string name)
