@@ -9,7 +9,7 @@ using LorrovexDocs;
 using Robotico.Result;
 
 var hostPort = args.Length > 0 ? args[0] : "127.0.0.1:50051";
-const string database = "quickstart";
+var database = $"quickstart-{Guid.NewGuid():N}";
 
 var documents = Ok(NexusWireClientFactory.ConnectDocumentDatabase($"nexus+document://{hostPort}/{database}"));
 var notes = (ILorrovexKeyValueCollection)documents.GetCollection("notes");

@@ -20,7 +20,7 @@ public sealed class RelationalEngineStandIn(PerDatabase<RelationalStore> stores)
     public const string TelemetryType = "telemetry.sample";
 
     public override Task<RelationalPingResponse> Ping(RelationalPingRequest request, ServerCallContext context) =>
-        Answer(() => new RelationalPingResponse { EngineVersion = $"stand-in {typeof(RelationalStore).Assembly.GetName().Version}" });
+        Answer(() => new RelationalPingResponse { EngineVersion = "stand-in" });
 
     public override Task<RelationalStatusResponse> InsertInt32Row(RelationalInsertInt32RowRequest request, ServerCallContext context) =>
         Answer(() => Write(context, request.LogicalTypeName, true, edit => edit.Insert([Int32Cell(request.PrimaryKey)])));
