@@ -92,13 +92,13 @@ public static class NexusWireClientFactory
         return NexusRemoteLorrovexDatabase.Connect(parsed!, material);
     }
 
-    /// <summary>Connects a document-engine wire client (<see cref="IDocumentWirePort"/>).</summary>
+    /// <summary>Connects a document-engine wire client (<see cref="IDocumentEngineWirePort"/>).</summary>
     public static Result<NexusDocumentEngineWireClient> ConnectDocumentWirePort(
         string connectionUri,
         WireTlsMaterial? material = null)
         => NexusDocumentEngineWireClient.Connect(connectionUri, material);
 
-    /// <summary>Connects a relational-engine wire client (<see cref="IRelationalWirePort"/>).</summary>
+    /// <summary>Connects a relational-engine wire client (<see cref="IRelationalEngineWirePort"/>).</summary>
     public static Result<NexusRelationalEngineWireClient> ConnectRelationalWirePort(
         string connectionUri,
         WireTlsMaterial? material = null)
