@@ -54,7 +54,7 @@ public sealed class DocumentEngineStandIn(PerDatabase<DocumentStore> databases)
             Op.UpsertUtf8 => Put("upsert", o.CollectionName, o.DocumentId, o.UpsertUtf8.ToByteArray()),
             Op.Delete => Delete(o.CollectionName, o.DocumentId),
             Op.Increment => Increment(o.CollectionName, o.DocumentId, o.Increment.FieldName, o.Increment.Delta),
-            _ => throw new DocumentWireError("INVALID_ARGUMENT", "an operation names no change"),
+            _ => throw new WireFault("INVALID_ARGUMENT", "an operation names no change"),
         })]);
 
     public override Task<DocumentStatusResponse> EnsureCollection(DocumentEnsureCollectionRequest r, ServerCallContext c) =>
@@ -185,7 +185,7 @@ public sealed class DocumentEngineStandIn(PerDatabase<DocumentStore> databases)
                 .ToList());
             return new DocumentGetCollectionDocumentsResponse
             {
-                DatabaseName = c.RequestHeaders.GetValue("nexus-database") ?? string.Empty,
+                DatabaseName = c.Database(),
                 CollectionName = r.CollectionName,
                 TotalDocumentCount = documents.Count,
                 Skip = r.Skip,
@@ -298,26 +298,6 @@ public sealed class DocumentEngineStandIn(PerDatabase<DocumentStore> databases)
             action();
             return new DocumentStatusResponse();
         });
-
-    /// <summary>The answer of <paramref name="body"/> with status OK, or an empty one with the refusal's status.</summary>
-    static Task<T> Answer<T>(Func<T> body) where T : IMessage<T>, new()
-    {
-        T answer;
-        NexusStatus status;
-        try
-        {
-            answer = body();
-            status = Ok();
-        }
-        catch (DocumentWireError error)
-        {
-            answer = new T();
-            status = WireStatus.Error(error.Code, error.Message);
-        }
-
-        answer.Descriptor.FindFieldByName("status").Accessor.SetValue(answer, status);
-        return Task.FromResult(answer);
-    }
 }
 
 /// <summary>The journal tail: one batch of the database's commits from a sequence on.</summary>

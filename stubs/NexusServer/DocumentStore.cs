@@ -7,12 +7,6 @@ using System.Text.Json.Nodes;
 using Lorrovex.Nexus.Wire.V1;
 using Kind = Lorrovex.Nexus.Wire.V1.DocumentIndexedFieldQueryWire.KindOneofCase;
 
-/// <summary>A refused request, answered with its code and message.</summary>
-public sealed class DocumentWireError(string code, string message) : Exception(message)
-{
-    public string Code { get; } = code;
-}
-
 /// <summary>A write: <see cref="Apply"/> maps a document's bytes (null: absent) to its new bytes.</summary>
 public sealed record DocumentWrite(string Operation, string Collection, string DocumentId, Func<byte[]?, byte[]?> Apply);
 
@@ -40,7 +34,7 @@ public sealed class DocumentStore
     public static DocumentWrite Put(string operation, string collection, string id, byte[] body) =>
         new(operation, collection, id, current => (operation, current) switch
         {
-            ("insert", not null) => throw new DocumentWireError("ALREADY_EXISTS", $"{collection}/{id} exists"),
+            ("insert", not null) => throw new WireFault("ALREADY_EXISTS", $"{collection}/{id} exists"),
             ("replace", null) => throw Missing(collection, id),
             _ => JsonObject(body),
         });
@@ -54,7 +48,7 @@ public sealed class DocumentStore
         {
             null => delta,
             JsonValue value when value.TryGetValue<long>(out var number) => number + delta,
-            _ => throw new DocumentWireError("INVALID_ARGUMENT", $"{collection}/{id}.{field} is not an Int64"),
+            _ => throw new WireFault("INVALID_ARGUMENT", $"{collection}/{id}.{field} is not an Int64"),
         });
 
     public static DocumentWrite Set(string collection, string id, string field, bool value) =>
@@ -136,7 +130,7 @@ public sealed class DocumentStore
     {
         RequireWritable();
         _schemaVersion = version > _schemaVersion ? version
-            : throw new DocumentWireError("FAILED_PRECONDITION", $"schema version is already {_schemaVersion}");
+            : throw new WireFault("FAILED_PRECONDITION", $"schema version is already {_schemaVersion}");
         _generation++;
     });
 
@@ -144,7 +138,7 @@ public sealed class DocumentStore
     public T Read<T>(ulong epochId, string collection, Func<SortedDictionary<string, byte[]>, T> read) => Locked(() =>
     {
         var documents = epochId == 0 ? _documents
-            : _epochs.GetValueOrDefault(epochId) ?? throw new DocumentWireError("NOT_FOUND", $"no read epoch {epochId}");
+            : _epochs.GetValueOrDefault(epochId) ?? throw new WireFault("NOT_FOUND", $"no read epoch {epochId}");
         return read(documents.GetValueOrDefault(collection) ?? []);
     });
 
@@ -152,7 +146,7 @@ public sealed class DocumentStore
     {
         if (!_indexes.GetValueOrDefault(collection, []).Any(name => name == field || name.StartsWith(field + ",", StringComparison.Ordinal)))
         {
-            throw new DocumentWireError("NOT_FOUND", $"no index on {collection}.{field}");
+            throw new WireFault("NOT_FOUND", $"no index on {collection}.{field}");
         }
 
         RequireCondition(query);
@@ -164,7 +158,7 @@ public sealed class DocumentStore
 
     public static DocumentIndexedFieldQueryWire RequireCondition(DocumentIndexedFieldQueryWire? query) =>
         query is { KindCase: not Kind.None } ? query
-            : throw new DocumentWireError("INVALID_ARGUMENT", "the query names no condition");
+            : throw new WireFault("INVALID_ARGUMENT", "the query names no condition");
 
     public static bool Matches(JsonElement document, string field, DocumentIndexedFieldQueryWire query) =>
         document.TryGetProperty(field, out var value) && query.KindCase switch
@@ -202,7 +196,7 @@ public sealed class DocumentStore
     {
         if (!_epochs.Remove(epochId))
         {
-            throw new DocumentWireError("NOT_FOUND", $"no read epoch {epochId}");
+            throw new WireFault("NOT_FOUND", $"no read epoch {epochId}");
         }
     });
 
@@ -272,7 +266,7 @@ public sealed class DocumentStore
     {
         if (!_quiesced)
         {
-            throw new DocumentWireError("FAILED_PRECONDITION", "the database is not quiesced");
+            throw new WireFault("FAILED_PRECONDITION", "the database is not quiesced");
         }
 
         _quiesced = false;
@@ -313,11 +307,11 @@ public sealed class DocumentStore
         }
         catch (JsonException)
         {
-            throw new DocumentWireError("INVALID_ARGUMENT", "a document is a JSON object");
+            throw new WireFault("INVALID_ARGUMENT", "a document is a JSON object");
         }
     }
 
-    static DocumentWireError Missing(string collection, string id) => new("NOT_FOUND", $"no document {collection}/{id}");
+    static WireFault Missing(string collection, string id) => new("NOT_FOUND", $"no document {collection}/{id}");
 
     T Locked<T>(Func<T> body)
     {
@@ -337,7 +331,7 @@ public sealed class DocumentStore
     {
         if (_quiesced)
         {
-            throw new DocumentWireError("FAILED_PRECONDITION", "the database is quiesced for backup");
+            throw new WireFault("FAILED_PRECONDITION", "the database is quiesced for backup");
         }
     }
 

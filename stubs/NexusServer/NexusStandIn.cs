@@ -3,6 +3,7 @@ namespace Lorrovex.Nexus.StandIn;
 
 using System.Collections.Concurrent;
 using System.Security.Cryptography.X509Certificates;
+using Google.Protobuf;
 using Grpc.Core;
 using Lorrovex.Nexus.Wire.V1;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
@@ -63,10 +64,26 @@ public sealed class PerDatabase<TStore> where TStore : new()
     readonly ConcurrentDictionary<string, TStore> _stores = new(StringComparer.Ordinal);
 
     /// <summary>The store of the database that the call's <c>nexus-database</c> header names.</summary>
-    public TStore For(ServerCallContext context) =>
-        For(context.RequestHeaders.GetValue("nexus-database") ?? string.Empty);
+    public TStore For(ServerCallContext context) => For(context.Database());
 
     public TStore For(string databaseName) => _stores.GetOrAdd(databaseName, _ => new TStore());
+}
+
+public static class CallHeaders
+{
+    /// <summary>The database that the call's <c>nexus-database</c> header names; empty when none.</summary>
+    public static string Database(this ServerCallContext context) =>
+        context.RequestHeaders.GetValue("nexus-database") ?? string.Empty;
+}
+
+/// <summary>Ends a call with an error status: NOT_FOUND, ALREADY_EXISTS, INVALID_ARGUMENT ...</summary>
+public sealed class WireFault(string code, string message) : Exception(message)
+{
+    public string Code { get; } = code;
+
+    public static WireFault NotFound(string what) => new("NOT_FOUND", $"{what} is not held");
+
+    public static WireFault Invalid(string why) => new("INVALID_ARGUMENT", why);
 }
 
 /// <summary>The wire status of an answer.</summary>
@@ -75,4 +92,24 @@ public static class WireStatus
     public static NexusStatus Ok() => new() { Code = "OK" };
 
     public static NexusStatus Error(string code, string message) => new() { Code = code, Message = message };
+
+    /// <summary>The answer of <paramref name="body"/> with status OK, or an empty one with a <see cref="WireFault"/>'s status.</summary>
+    public static Task<T> Answer<T>(Func<T> body) where T : IMessage, new()
+    {
+        T answer;
+        NexusStatus status;
+        try
+        {
+            answer = body();
+            status = Ok();
+        }
+        catch (WireFault fault)
+        {
+            answer = new T();
+            status = Error(fault.Code, fault.Message);
+        }
+
+        answer.Descriptor.FindFieldByName("status").Accessor.SetValue(answer, status);
+        return Task.FromResult(answer);
+    }
 }

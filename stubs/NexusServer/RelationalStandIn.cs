@@ -8,6 +8,7 @@ using Google.Protobuf.Collections;
 using Grpc.Core;
 using Lorrovex.Nexus.Wire.V1;
 using LorrovexWire;
+using static WireStatus;
 
 /// <summary>
 /// The relational engine over a <see cref="RelationalStore"/> per database. Writes apply at once:
@@ -54,7 +55,7 @@ public sealed class RelationalEngineStandIn(PerDatabase<RelationalStore> stores)
     public override Task<RelationalGetDatabaseSchemasResponse> GetDatabaseSchemas(RelationalGetDatabaseSchemasRequest request, ServerCallContext context) =>
         Answer(() =>
         {
-            var response = new RelationalGetDatabaseSchemasResponse { DatabaseName = DatabaseName(context) };
+            var response = new RelationalGetDatabaseSchemasResponse { DatabaseName = context.Database() };
             foreach (var schema in Store(context).Latest.OrderBy(table => table.Key, StringComparer.Ordinal).GroupBy(table => SchemaOf(table.Key)))
             {
                 var group = new RelationalSchemaGroupWire { SchemaName = schema.Key };
@@ -89,7 +90,7 @@ public sealed class RelationalEngineStandIn(PerDatabase<RelationalStore> stores)
                 .ToList();
             return new RelationalGetTableRowsResponse
             {
-                DatabaseName = DatabaseName(context),
+                DatabaseName = context.Database(),
                 SchemaName = request.SchemaName,
                 TableName = request.TableName,
                 TotalRowCount = kept.Count,
@@ -112,7 +113,7 @@ public sealed class RelationalEngineStandIn(PerDatabase<RelationalStore> stores)
             var rows = Table(context, request.SchemaName, request.TableName);
             var index = rows.FindIndex(row => Text(row.Cells[0]) == request.PrimaryKey);
             return index < 0
-                ? throw RelationalFault.NotFound($"row '{request.PrimaryKey}' of '{request.TableName}'")
+                ? throw WireFault.NotFound($"row '{request.PrimaryKey}' of '{request.TableName}'")
                 : new RelationalGetExplorerRowByPrimaryKeyResponse { Row = ExplorerRow(rows[index], index, Columns(rows)) };
         });
 
@@ -201,7 +202,7 @@ public sealed class RelationalEngineStandIn(PerDatabase<RelationalStore> stores)
         {
             InsertedCount = Store(context).Write(request.LogicalTypeName, true, edit => request.Flat.Count == request.ColCount * request.RowCount
                 ? InsertAll(edit, Int32Rows(request.Flat, request.ColCount))
-                : throw RelationalFault.Invalid($"{request.Flat.Count} ints are not {request.RowCount} rows")),
+                : throw WireFault.Invalid($"{request.Flat.Count} ints are not {request.RowCount} rows")),
         });
 
     public override Task<RelationalDeletedCountResponse> BulkDeleteRowsWhere(RelationalBulkDeleteRowsWhereRequest request, ServerCallContext context) =>
@@ -235,7 +236,7 @@ public sealed class RelationalEngineStandIn(PerDatabase<RelationalStore> stores)
         {
             UpdatedCount = Store(context).Write(request.LogicalTypeName, false, edit =>
                 edit.Rows.Count != request.Vals.Count
-                    ? throw RelationalFault.Invalid($"{request.Vals.Count} values for {edit.Rows.Count} rows")
+                    ? throw WireFault.Invalid($"{request.Vals.Count} values for {edit.Rows.Count} rows")
                     : edit.Rows.Select((row, index) => WithCell(row, 1, Int32Cell(request.Vals[index]))).ToList().Count(row => edit.Replace(row.Cells))),
         });
 
@@ -294,7 +295,7 @@ public sealed class RelationalEngineStandIn(PerDatabase<RelationalStore> stores)
             {
                 if (step.Ordinal == 0 || step.Ordinal >= row.Cells.Count)
                 {
-                    throw RelationalFault.Invalid($"ordinal {step.Ordinal} is not a non-key cell of the row");
+                    throw WireFault.Invalid($"ordinal {step.Ordinal} is not a non-key cell of the row");
                 }
 
                 var cell = row.Cells[(int)step.Ordinal];
@@ -304,7 +305,7 @@ public sealed class RelationalEngineStandIn(PerDatabase<RelationalStore> stores)
                         WithCell(row, step.Ordinal, new WireCell { Utf8StringValue = cell.Utf8StringValue + step.AppendUtf8.ToStringUtf8() }),
                     RelationalCellMutation.KindOneofCase.AddInt32 =>
                         WithCell(row, step.Ordinal, Int32Cell(Int32At(row, step.Ordinal) + step.AddInt32)),
-                    _ => throw RelationalFault.Invalid($"step {step.KindCase} does not apply to cell {step.Ordinal}"),
+                    _ => throw WireFault.Invalid($"step {step.KindCase} does not apply to cell {step.Ordinal}"),
                 };
             }
 
@@ -323,36 +324,13 @@ public sealed class RelationalEngineStandIn(PerDatabase<RelationalStore> stores)
             return new RelationalStatusResponse();
         });
 
-    /// <summary>Runs a call; a <see cref="RelationalFault"/> becomes its error status.</summary>
-    static Task<T> Answer<T>(Func<T> work)
-        where T : IMessage, new()
-    {
-        T response;
-        NexusStatus status;
-        try
-        {
-            response = work();
-            status = WireStatus.Ok();
-        }
-        catch (RelationalFault fault)
-        {
-            response = new T();
-            status = WireStatus.Error(fault.Code, fault.Message);
-        }
-
-        response.Descriptor.FindFieldByName("status").Accessor.SetValue(response, status);
-        return Task.FromResult(response);
-    }
-
-    static string DatabaseName(ServerCallContext context) => context.RequestHeaders.GetValue("nexus-database") ?? string.Empty;
-
     static string SchemaOf(string logicalTypeName) =>
         logicalTypeName.LastIndexOf('.') is var dot and >= 0 ? logicalTypeName[..dot] : string.Empty;
 
     ImmutableList<WireRow> Table(ServerCallContext context, string schemaName, string tableName) =>
         SchemaOf(tableName) == schemaName
             ? Store(context).Rows(0, tableName)
-            : throw RelationalFault.NotFound($"table '{tableName}' in schema '{schemaName}'");
+            : throw WireFault.NotFound($"table '{tableName}' in schema '{schemaName}'");
 
     /// <summary>Ordinal i is column "c{i}", of the kind of the first row's cell there; ordinal 0 is the key (flag 1).</summary>
     static List<RelationalColumnWire> Columns(ImmutableList<WireRow> rows) =>
@@ -402,7 +380,7 @@ public sealed class RelationalEngineStandIn(PerDatabase<RelationalStore> stores)
     static int Int32At(WireRow row, uint ordinal) =>
         ordinal < row.Cells.Count && row.Cells[(int)ordinal].ValueCase == WireCell.ValueOneofCase.Int32Value
             ? row.Cells[(int)ordinal].Int32Value
-            : throw RelationalFault.Invalid($"a '{row.LogicalTypeName}' row has no Int32 cell at ordinal {ordinal}");
+            : throw WireFault.Invalid($"a '{row.LogicalTypeName}' row has no Int32 cell at ordinal {ordinal}");
 
     static bool InRange(WireRow row, uint ordinal, long minInclusive, long maxInclusive) =>
         Int32At(row, ordinal) is var value && value >= minInclusive && value <= maxInclusive;
@@ -411,12 +389,12 @@ public sealed class RelationalEngineStandIn(PerDatabase<RelationalStore> stores)
         where is null || InRange(row, where.FieldOrdinal, where.MinInclusive, where.MaxInclusive);
 
     static WireRow Find(ImmutableList<WireRow> rows, WireCell key) =>
-        rows.Find(row => row.Cells[0].Equals(key)) ?? throw RelationalFault.NotFound($"row {key} of the logical type");
+        rows.Find(row => row.Cells[0].Equals(key)) ?? throw WireFault.NotFound($"row {key} of the logical type");
 
     static WireRow WithCell(WireRow row, uint ordinal, WireCell cell)
     {
         var copy = row.Clone();
-        copy.Cells[(int)ordinal] = ordinal < copy.Cells.Count ? cell : throw RelationalFault.Invalid($"a '{row.LogicalTypeName}' row has no cell at ordinal {ordinal}");
+        copy.Cells[(int)ordinal] = ordinal < copy.Cells.Count ? cell : throw WireFault.Invalid($"a '{row.LogicalTypeName}' row has no cell at ordinal {ordinal}");
         return copy;
     }
 
@@ -424,7 +402,7 @@ public sealed class RelationalEngineStandIn(PerDatabase<RelationalStore> stores)
     {
         if (!found)
         {
-            throw RelationalFault.NotFound("the row with that key");
+            throw WireFault.NotFound("the row with that key");
         }
     }
 
@@ -439,7 +417,7 @@ public sealed class RelationalEngineStandIn(PerDatabase<RelationalStore> stores)
     static List<WireCell[]> Int32Rows(RepeatedField<int> flat, int colCount) =>
         colCount > 0 && flat.Count % colCount == 0
             ? [.. flat.Chunk(colCount).Select(row => row.Select(Int32Cell).ToArray())]
-            : throw RelationalFault.Invalid($"{flat.Count} ints are not rows of {colCount}");
+            : throw WireFault.Invalid($"{flat.Count} ints are not rows of {colCount}");
 
     /// <summary>Batches of batch_size rows; a batch size of zero or less puts every row in one batch.</summary>
     static RelationalRowBatchesResponse Batches(List<WireRow> rows, WireRowStreamOptions? options) =>

@@ -6,16 +6,6 @@ using Google.Protobuf;
 using LorrovexWire;
 using Tables = System.Collections.Immutable.ImmutableDictionary<string, System.Collections.Immutable.ImmutableList<LorrovexWire.WireRow>>;
 
-/// <summary>Ends a call with an error status: NOT_FOUND, ALREADY_EXISTS, INVALID_ARGUMENT ...</summary>
-public sealed class RelationalFault(string code, string message) : Exception(message)
-{
-    public string Code { get; } = code;
-
-    public static RelationalFault NotFound(string what) => new("NOT_FOUND", $"{what} is not held");
-
-    public static RelationalFault Invalid(string why) => new("INVALID_ARGUMENT", why);
-}
-
 /// <summary>
 /// Rows per logical type name, each row its cells, keyed by its first cell, in the order they were
 /// inserted. The tables are immutable values, so a read snapshot is the tables as at its begin.
@@ -57,7 +47,7 @@ public sealed class RelationalStore
         {
             if (!_snapshots.Remove(snapshotTxnId))
             {
-                throw RelationalFault.NotFound($"read snapshot {snapshotTxnId}");
+                throw WireFault.NotFound($"read snapshot {snapshotTxnId}");
             }
         }
     }
@@ -69,8 +59,8 @@ public sealed class RelationalStore
         {
             var tables = snapshotTxnId == 0 ? _tables
                 : _snapshots.TryGetValue(snapshotTxnId, out var seen) ? seen
-                : throw RelationalFault.NotFound($"read snapshot {snapshotTxnId}");
-            return tables.TryGetValue(logicalTypeName, out var rows) ? rows : throw RelationalFault.NotFound($"logical type '{logicalTypeName}'");
+                : throw WireFault.NotFound($"read snapshot {snapshotTxnId}");
+            return tables.TryGetValue(logicalTypeName, out var rows) ? rows : throw WireFault.NotFound($"logical type '{logicalTypeName}'");
         }
     }
 
@@ -94,7 +84,7 @@ public sealed class RelationalStore
         {
             if (!_tables.TryGetValue(logicalTypeName, out var rows) && !creates)
             {
-                throw RelationalFault.NotFound($"logical type '{logicalTypeName}'");
+                throw WireFault.NotFound($"logical type '{logicalTypeName}'");
             }
 
             var change = new RowEdit(logicalTypeName, rows ?? []);
@@ -150,14 +140,14 @@ public sealed class RowEdit(string logicalTypeName, ImmutableList<WireRow> rows)
     public int IndexOf(WireCell key) => Rows.FindIndex(row => row.Cells[0].Equals(key));
 
     public WireRow Find(WireCell key) =>
-        IndexOf(key) is var index and >= 0 ? Rows[index] : throw RelationalFault.NotFound($"row {key} of '{logicalTypeName}'");
+        IndexOf(key) is var index and >= 0 ? Rows[index] : throw WireFault.NotFound($"row {key} of '{logicalTypeName}'");
 
     public void Insert(IEnumerable<WireCell> cells)
     {
         var row = NewRow(cells);
         if (IndexOf(row.Cells[0]) >= 0)
         {
-            throw new RelationalFault("ALREADY_EXISTS", $"row {row.Cells[0]} of '{logicalTypeName}' is already held");
+            throw new WireFault("ALREADY_EXISTS", $"row {row.Cells[0]} of '{logicalTypeName}' is already held");
         }
 
         Rows = Rows.Add(row);
@@ -214,7 +204,7 @@ public sealed class RowEdit(string logicalTypeName, ImmutableList<WireRow> rows)
         if (row.Cells.Count == 0 || row.Cells.Any(cell => cell.ValueCase == WireCell.ValueOneofCase.None
             || (cell.ValueCase == WireCell.ValueOneofCase.UuidValue && cell.UuidValue.Length != 16)))
         {
-            throw RelationalFault.Invalid($"a '{logicalTypeName}' row needs a key cell and cells that decode");
+            throw WireFault.Invalid($"a '{logicalTypeName}' row needs a key cell and cells that decode");
         }
 
         return row;

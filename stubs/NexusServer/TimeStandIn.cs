@@ -45,7 +45,7 @@ sealed class TimeEngineStandIn(PerDatabase<TimeStore> stores) : NexusTimeEngineS
             return Task.FromResult(new TimeDoctorResponse
             {
                 Status = WireStatus.Ok(),
-                PrimaryPath = $"memory:{context.RequestHeaders.GetValue("nexus-database")}/primary",
+                PrimaryPath = $"memory:{context.Database()}/primary",
                 WalPath = string.Empty,
                 ActiveSeriesCount = store.Series.Count,
                 TotalSampleCount = SampleCount(store),
