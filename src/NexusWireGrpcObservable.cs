@@ -54,8 +54,10 @@ internal static class NexusWireGrpcObservable
 
                 observer.OnCompleted();
             }
-            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+            catch (Exception) when (cancellationToken.IsCancellationRequested)
             {
+                // A read pending at the cancel can fail as an aborted request rather than as a
+                // cancellation; either way the subscription was disposed, so the stream completes.
                 observer.OnCompleted();
             }
             catch (Exception ex)

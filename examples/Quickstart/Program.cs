@@ -11,11 +11,12 @@ using Robotico.Result;
 var hostPort = args.Length > 0 ? args[0] : "127.0.0.1:50051";
 var database = $"quickstart-{Guid.NewGuid():N}";
 
-var documents = Ok(NexusWireClientFactory.ConnectDocumentDatabase($"nexus+document://{hostPort}/{database}"));
-var notes = (ILorrovexKeyValueCollection)documents.GetCollection("notes");
-notes.Put("n1", JsonDocument.Parse("""{"text":"hello, nexus"}""").RootElement);
-Console.WriteLine($"document:   {notes.Get("n1")}");
-documents.Dispose();
+using (var documents = Ok(NexusWireClientFactory.ConnectDocumentDatabase($"nexus+document://{hostPort}/{database}")))
+{
+    var notes = (ILorrovexKeyValueCollection)documents.GetCollection("notes");
+    notes.Put("n1", JsonDocument.Parse("""{"text":"hello, nexus"}""").RootElement);
+    Console.WriteLine($"document:   {notes.Get("n1")}");
+}
 
 using (var relational = Ok(NexusRemoteLorrovexRelationalHost.Connect($"nexus+relational://{hostPort}/{database}")))
 {

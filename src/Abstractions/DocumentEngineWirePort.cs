@@ -1,7 +1,7 @@
 namespace Lorrovex.Nexus.Abstractions;
 
 /// <summary>The document engine as a view port.</summary>
-public interface IDocumentEngineWirePort;
+public interface IDocumentEngineWirePort : IDisposable;
 
 /// <summary>A page of a collection's documents.</summary>
 public sealed record DocumentCollectionDocumentsSnapshot(

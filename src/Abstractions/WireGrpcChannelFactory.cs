@@ -34,6 +34,7 @@ public static class WireGrpcChannelFactory
         {
             HttpHandler = new RoutingHeaders(database, readReplica) { InnerHandler = transport },
             DisposeHttpClient = true,
+            ThrowOperationCanceledOnCancellation = true,
         };
     }
 

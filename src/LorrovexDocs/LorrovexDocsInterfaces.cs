@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace LorrovexDocs;
 
 /// <summary>A document database.</summary>
-public interface ILorrovexDatabase;
+public interface ILorrovexDatabase : IDisposable;
 
 /// <summary>The document primitives of a collection.</summary>
 public interface ILorrovexDocumentCollection
@@ -90,7 +90,7 @@ public interface ILorrovexKeyValueCollection
 }
 
 /// <summary>A read view of the database as it stood when the epoch began.</summary>
-public interface ILorrovexReadEpoch
+public interface ILorrovexReadEpoch : IDisposable
 {
     ulong Generation { get; }
 
@@ -110,15 +110,19 @@ public interface ILorrovexReadEpochCollection
 }
 
 /// <summary>Writes gathered and committed together.</summary>
-public interface ILorrovexWriteBatch
+public interface ILorrovexWriteBatch : IDisposable
 {
     void Upsert(string collectionName, string documentId, JsonElement document);
+
+    void UpsertUtf8(string collectionName, string documentId, ReadOnlyMemory<byte> utf8JsonObject);
 
     void Delete(string collectionName, string documentId);
 
     void IncrementField(string collectionName, string documentId, string fieldName, long delta = 1);
 
     void Commit();
+
+    Task CommitAsync(CancellationToken cancellationToken = default);
 }
 
 public interface ILorrovexTransaction : IDisposable

@@ -30,6 +30,9 @@ public readonly record struct LorrovexProjectedFieldValue
     public LorrovexProjectedFieldValue(bool value) => _value = value;
 
     public LorrovexProjectedFieldValue(string value) => _value = value;
+
+    /// <summary>The Int64, Boolean or string the value holds.</summary>
+    public object Value => _value;
 }
 
 public enum LorrovexIsolationLevel

@@ -14,7 +14,7 @@ public sealed class DocumentJobTests(StandInServer server)
     [Fact]
     public void Job3_the_view_port_writes_reads_and_queries_its_bound_database()
     {
-        var port = ResultAssert.Ok(NexusWireClientFactory.ConnectDocumentWirePort(server.Uri("document", "view")));
+        using var port = ResultAssert.Ok(NexusWireClientFactory.ConnectDocumentWirePort(server.Uri("document", "view")));
 
         ResultAssert.Ok(port.EnsureCollection("view", "people", ["city"], "p0", """{"city":"Oslo"}"""));
         ResultAssert.Ok(port.UpsertDocument("view", "people", "p1", """{"city":"Rome"}"""));
@@ -46,7 +46,7 @@ public sealed class DocumentJobTests(StandInServer server)
     [Fact]
     public void Job6_the_document_database_serves_collections_indexes_batches_epochs_and_metadata()
     {
-        var db = ResultAssert.Ok(NexusWireClientFactory.ConnectDocumentDatabase(server.Uri("document", "orders")));
+        using var db = ResultAssert.Ok(NexusWireClientFactory.ConnectDocumentDatabase(server.Uri("document", "orders")));
         var orders = db.GetCollection("orders");
         var keys = (ILorrovexKeyValueCollection)orders;
 
@@ -69,7 +69,7 @@ public sealed class DocumentJobTests(StandInServer server)
         Assert.True(orders.TryGetInt64FieldsById("o2", ["total", "status"], out var ints));
         Assert.Equal(8, ints.Single(i => i.Key == "total").Value);
         Assert.True(orders.TryGetFieldsById("o2", ["status", "paid", "total"], out var fields));
-        Assert.Equal([new("open"), new(true), new(8L)], new LorrovexProjectedFieldValue[] { fields["status"], fields["paid"], fields["total"] });
+        Assert.Equal<object>(["open", true, 8L], new[] { "status", "paid", "total" }.Select(f => fields[f].Value));
 
         db.RegisterSecondaryIndex("orders", "status");
         db.RegisterTypedInt64Index("orders", "total");
@@ -82,17 +82,16 @@ public sealed class DocumentJobTests(StandInServer server)
         Assert.Equal(["o1", "o2"], db.FindSecondaryIndexIdsOrderedByInt64Field("orders", "status", open, "total", true, 0, 5));
         Assert.Throws<InvalidOperationException>(() => db.FindBySecondaryIndex("orders", "paid", open));
 
-        var batch = db.BeginWriteBatch();
-        batch.Upsert("orders", "o5", Json("""{"total":1}"""));
+        using var batch = db.BeginWriteBatch();
+        batch.UpsertUtf8("orders", "o5", """{"total":1}"""u8.ToArray());
         batch.IncrementField("orders", "o5", "total", 2);
         batch.Delete("orders", o4);
         batch.Commit();
-        var epoch = db.BeginReadEpoch();
+        using var epoch = db.BeginReadEpoch();
         orders.Replace("o5", Json("""{"total":4}"""));
         orders.Insert("o6", Json("{}"));
         Assert.Equal(3, epoch.GetCollection("orders").TryGetById("o5")!.Value.GetProperty("total").GetInt64());
         Assert.Equal(["o1", "o2", "o3", "o5"], epoch.GetCollection("orders").EnumerateDocumentIds());
-        ((IDisposable)epoch).Dispose();
 
         db.AdvanceSchemaVersion(2);
         var catalog = db.GetCatalogSnapshot();
@@ -120,10 +119,8 @@ public sealed class DocumentJobTests(StandInServer server)
         var journal = new Seen<LorrovexJournalReplicationCommitNotice>();
         var persisted = new Seen<LorrovexPersistenceNotice>();
         var compactions = new Seen<LorrovexStorageCompactionNotice>();
-        using var s1 = db.CommittedDurableWrites.Subscribe(commits);
-        using var s2 = db.JournalCommits.Subscribe(journal);
-        using var s3 = db.PersistenceNotices.Subscribe(persisted);
-        using var s4 = db.StorageCompactionCompleted.Subscribe(compactions);
+        IDisposable[] subscriptions = [db.CommittedDurableWrites.Subscribe(commits), db.JournalCommits.Subscribe(journal),
+            db.PersistenceNotices.Subscribe(persisted), db.StorageCompactionCompleted.Subscribe(compactions)];
         var scratch = db.GetCollection("scratch");
         void Write() => scratch.Insert(Guid.NewGuid().ToString(), Json("{}"));
 
@@ -133,6 +130,13 @@ public sealed class DocumentJobTests(StandInServer server)
         Assert.True(line.NewSequence > 0 && line.JournalLineLengthBytes > 0);
         Assert.Equal("JOURNAL_APPENDED", persisted.After(Write).Code);
         Assert.Equal(db.GetOnDiskSequenceFootprint().LiveLastCommittedSequence, compactions.After(db.CompactStorage).LastCommittedSequence);
+        foreach (var subscription in subscriptions)
+        {
+            subscription.Dispose();
+        }
+
+        Assert.Equal<Exception?>([null, null, null, null],
+            await Task.WhenAll(commits.Ended, journal.Ended, persisted.Ended, compactions.Ended).WaitAsync(TimeSpan.FromSeconds(10)));
 
         var feed = db.GetCollection("feed");
         feed.Insert("a", Json("{}"));
@@ -140,20 +144,22 @@ public sealed class DocumentJobTests(StandInServer server)
         feed.Delete("a");
         using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(10));
         var changes = new List<DocumentChangeFeedEvent>();
-        await foreach (var change in db.SubscribeChangeFeedAsync("feed", pollInterval: TimeSpan.FromMilliseconds(20), cancellationToken: cancel.Token))
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(async () =>
         {
-            changes.Add(change);
-            if (changes.Count == 3)
+            await foreach (var change in db.SubscribeChangeFeedAsync("feed", pollInterval: TimeSpan.FromMilliseconds(20), cancellationToken: cancel.Token))
             {
-                feed.Insert("b", Json("{}"));
+                changes.Add(change);
+                if (changes.Count == 3)
+                {
+                    feed.Insert("b", Json("{}"));
+                }
+                else if (changes.Count == 4)
+                {
+                    cancel.Cancel();
+                }
             }
-            else if (changes.Count == 4)
-            {
-                break;
-            }
-        }
+        });
 
-        cancel.Cancel();
         db.Dispose();
         Assert.Equal(["insert a", "replace a", "delete a", "insert b"], changes.Select(c => $"{c.Operation} {c.DocumentId}"));
         Assert.True(changes[3].TimestampUtc > DateTimeOffset.UtcNow.AddMinutes(-1));
@@ -198,6 +204,10 @@ public sealed class DocumentJobTests(StandInServer server)
     sealed class Seen<T> : IObserver<T>
     {
         readonly BlockingCollection<T> _notices = [];
+        readonly TaskCompletionSource<Exception?> _end = new();
+
+        /// <summary>Null once the stream completes; the error when it fails.</summary>
+        public Task<Exception?> Ended => _end.Task;
 
         /// <summary>The first notice seen after <paramref name="act"/>, repeated until the stream, which starts on its own, shows one.</summary>
         public T After(Action act)
@@ -216,8 +226,8 @@ public sealed class DocumentJobTests(StandInServer server)
 
         public void OnNext(T value) => _notices.Add(value);
 
-        public void OnError(Exception error) => _notices.CompleteAdding();
+        public void OnError(Exception error) => _end.TrySetResult(error);
 
-        public void OnCompleted() => _notices.CompleteAdding();
+        public void OnCompleted() => _end.TrySetResult(null);
     }
 }

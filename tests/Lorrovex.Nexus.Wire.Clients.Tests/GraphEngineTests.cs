@@ -98,8 +98,8 @@ public sealed class GraphEngineTests(StandInServer server)
             Assert.Equal("NOT_FOUND", ResultAssert.FailCode(graph.DeleteVertex("ambient", 1)));
             Assert.Equal("outer", NexusActiveDatabase.CurrentGraph);
 
-            var cancelled = graph.ExecuteCypher("ambient", "MATCH (n:Person) RETURN n", new CancellationToken(canceled: true));
-            Assert.Equal("NXS_WIRE", ResultAssert.FailCode(cancelled));
+            Assert.Throws<OperationCanceledException>(() =>
+                graph.ExecuteCypher("ambient", "MATCH (n:Person) RETURN n", new CancellationToken(canceled: true)));
             Assert.Equal("outer", NexusActiveDatabase.CurrentGraph);
         }
         finally
