@@ -42,9 +42,7 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
         Result<GrpcChannel> channelResult = NexusWireClientFactory.ConnectChannel(parsed, material);
         if (!channelResult.IsSuccess(out GrpcChannel? channel, out IError? err))
         {
-            // The channel error is dropped and replaced by a fixed code, so callers cannot tell a
-            // bad URI from a TLS or connect failure.
-            return NexusResult.Fail<NexusRemoteGraphEngine>("NXS_URI_CONNECT_FAILED", "NXS_URI");
+            return NexusResult.Fail<NexusRemoteGraphEngine>(err);
         }
 
         NexusGraphEngineService.NexusGraphEngineServiceClient client = new NexusGraphEngineService.NexusGraphEngineServiceClient(channel);

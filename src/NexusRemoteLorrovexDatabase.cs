@@ -34,12 +34,10 @@ public sealed class NexusRemoteLorrovexDatabase : ILorrovexDatabase
         NexusConnectionUri.Parsed parsed,
         WireTlsMaterial? material)
     {
-        // The channel's own error is replaced by a fixed URI connection code, so the underlying
-        // cause is not passed on.
         Result<GrpcChannel> connect = NexusWireClientFactory.ConnectChannel(parsed, material);
-        if (!connect.IsSuccess(out GrpcChannel channel, out _))
+        if (!connect.IsSuccess(out GrpcChannel channel, out var err))
         {
-            return NexusResult.Fail<NexusRemoteLorrovexDatabase>("NXS_URI_CONNECT_FAILED", "NXS_URI");
+            return NexusResult.Fail<NexusRemoteLorrovexDatabase>(err);
         }
 
         return Result.Success(new NexusRemoteLorrovexDatabase(
@@ -81,19 +79,20 @@ public sealed class NexusRemoteLorrovexDatabase : ILorrovexDatabase
             TailLimit = tailLimit
         };
 
-        // The call starts here, when the method is invoked, not at the first enumeration. The
-        // caller's token cancels both the gRPC call and the read loop.
-        Grpc.Core.AsyncServerStreamingCall<DocumentChangeFeedEventWire> call = _client.SubscribeChangeFeed(
-            request,
-            cancellationToken: cancellationToken);
-        return ProjectChangeFeedAsync(call.ResponseStream, cancellationToken);
+        // The call starts at the first enumeration and is disposed when the enumeration ends, also
+        // on an early break. The caller's token cancels both the gRPC call and the read loop.
+        return ProjectChangeFeedAsync(_client, request, cancellationToken);
     }
 
     private static async IAsyncEnumerable<DocumentChangeFeedEvent> ProjectChangeFeedAsync(
-        Grpc.Core.IAsyncStreamReader<DocumentChangeFeedEventWire> stream,
+        NexusDocumentEngineService.NexusDocumentEngineServiceClient client,
+        DocumentSubscribeChangeFeedRequest request,
         [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken)
     {
-        await foreach (DocumentChangeFeedEventWire evt in stream.ReadAllAsync(cancellationToken))
+        using Grpc.Core.AsyncServerStreamingCall<DocumentChangeFeedEventWire> call = client.SubscribeChangeFeed(
+            request,
+            cancellationToken: cancellationToken);
+        await foreach (DocumentChangeFeedEventWire evt in call.ResponseStream.ReadAllAsync(cancellationToken))
         {
             yield return new DocumentChangeFeedEvent(
                 evt.Sequence,

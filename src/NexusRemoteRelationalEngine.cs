@@ -41,12 +41,10 @@ public sealed class NexusRemoteRelationalEngine : IDisposable
     public static Result<NexusRemoteRelationalEngine> Connect(NexusConnectionUri.Parsed parsed,
         WireTlsMaterial? material)
     {
-        // Any channel failure is reported as the same connect error, and the original error detail
-        // is not kept.
         var channelR = NexusWireClientFactory.ConnectChannel(parsed, material);
-        if (!channelR.IsSuccess(out var ch, out _))
+        if (!channelR.IsSuccess(out var ch, out var err))
         {
-            return NexusResult.Fail<NexusRemoteRelationalEngine>("NXS_URI_CONNECT_FAILED", "NXS_URI");
+            return NexusResult.Fail<NexusRemoteRelationalEngine>(err);
         }
 
         var client = new NexusRelationalEngineService.NexusRelationalEngineServiceClient(ch);

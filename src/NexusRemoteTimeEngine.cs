@@ -30,13 +30,9 @@ public sealed class NexusRemoteTimeEngine : ITimeEngineWirePort, IDisposable
     public static Result<NexusRemoteTimeEngine> Connect(NexusConnectionUri.Parsed parsed, WireTlsMaterial? material)
     {
         Result<GrpcChannel> channelResult = NexusWireClientFactory.ConnectChannel(parsed, material);
-        // The channel error is dropped and replaced with a fixed URI connect code, so callers
-        // cannot tell which part of connecting failed.
         if (!channelResult.IsSuccess(out GrpcChannel? channel, out IError? err))
         {
-            return NexusResult.Fail<NexusRemoteTimeEngine>(
-                "NXS_URI_CONNECT_FAILED",
-                "NXS_URI");
+            return NexusResult.Fail<NexusRemoteTimeEngine>(err);
         }
 
         return Result.Success(new NexusRemoteTimeEngine(

@@ -33,9 +33,7 @@ public sealed class NexusRemoteVectorEngine : IVectorEngineWirePort, IDisposable
     public static Result<NexusRemoteVectorEngine> Connect(NexusConnectionUri.Parsed parsed, WireTlsMaterial? material)
     {
         var channelResult = NexusWireClientFactory.ConnectChannel(parsed, material);
-        // The channel failure detail is discarded; callers only see the fixed URI connect code, so
-        // diagnose connection faults from the factory side.
-        if (!channelResult.IsSuccess(out var channel, out _)) return NexusResult.Fail<NexusRemoteVectorEngine>("NXS_URI_CONNECT_FAILED", "NXS_URI");
+        if (!channelResult.IsSuccess(out var channel, out var err)) return NexusResult.Fail<NexusRemoteVectorEngine>(err);
         // The engine owns the channel from here on, and Dispose closes it, which also ends this
         // client stub.
         return Result.Success(new NexusRemoteVectorEngine(channel!, new NexusVectorEngineService.NexusVectorEngineServiceClient(channel!)));

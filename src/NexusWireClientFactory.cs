@@ -109,13 +109,10 @@ public static class NexusWireClientFactory
         NexusConnectionUri.Parsed parsed,
         WireTlsMaterial? material = null)
     {
-        // Any channel failure, whether an unsupported scheme or a TLS rejection, surfaces here
-        // only as NXS_URI_CONNECT_FAILED.
         var channel = ConnectChannel(parsed, material);
-        if (!channel.IsSuccess(out var grpcChannel, out _))
+        if (!channel.IsSuccess(out var grpcChannel, out var error))
         {
-            return NexusResult.Fail<NexusRelationalEngineServiceClient>(
-                "NXS_URI_CONNECT_FAILED", "NXS_URI");
+            return NexusResult.Fail<NexusRelationalEngineServiceClient>(error);
         }
 
         return Result.Success(new NexusRelationalEngineServiceClient(grpcChannel!));
@@ -126,12 +123,10 @@ public static class NexusWireClientFactory
         NexusConnectionUri.Parsed parsed,
         WireTlsMaterial? material = null)
     {
-        // Channel failure detail is dropped; callers see only NXS_URI_CONNECT_FAILED.
         var channel = ConnectChannel(parsed, material);
-        if (!channel.IsSuccess(out var grpcChannel, out _))
+        if (!channel.IsSuccess(out var grpcChannel, out var error))
         {
-            return NexusResult.Fail<NexusDocumentEngineServiceClient>(
-                "NXS_URI_CONNECT_FAILED", "NXS_URI");
+            return NexusResult.Fail<NexusDocumentEngineServiceClient>(error);
         }
 
         return Result.Success(new NexusDocumentEngineServiceClient(grpcChannel!));
@@ -158,12 +153,10 @@ public static class NexusWireClientFactory
         NexusConnectionUri.Parsed parsed,
         WireTlsMaterial? material = null)
     {
-        // Channel errors collapse to NXS_URI_CONNECT_FAILED, as in the other Create methods.
         var channel = ConnectChannel(parsed, material);
-        if (!channel.IsSuccess(out var grpcChannel, out _))
+        if (!channel.IsSuccess(out var grpcChannel, out var error))
         {
-            return NexusResult.Fail<NexusVectorEngineServiceClient>(
-                "NXS_URI_CONNECT_FAILED", "NXS_URI");
+            return NexusResult.Fail<NexusVectorEngineServiceClient>(error);
         }
 
         return Result.Success(new NexusVectorEngineServiceClient(grpcChannel!));
@@ -189,12 +182,10 @@ public static class NexusWireClientFactory
         NexusConnectionUri.Parsed parsed,
         WireTlsMaterial? material = null)
     {
-        // Channel errors collapse to NXS_URI_CONNECT_FAILED.
         var channel = ConnectChannel(parsed, material);
-        if (!channel.IsSuccess(out var grpcChannel, out _))
+        if (!channel.IsSuccess(out var grpcChannel, out var error))
         {
-            return NexusResult.Fail<NexusTimeEngineServiceClient>(
-                "NXS_URI_CONNECT_FAILED", "NXS_URI");
+            return NexusResult.Fail<NexusTimeEngineServiceClient>(error);
         }
 
         return Result.Success(new NexusTimeEngineServiceClient(grpcChannel!));
@@ -218,12 +209,10 @@ public static class NexusWireClientFactory
         NexusConnectionUri.Parsed parsed,
         WireTlsMaterial? material = null)
     {
-        // Channel errors collapse to NXS_URI_CONNECT_FAILED.
         var channel = ConnectChannel(parsed, material);
-        if (!channel.IsSuccess(out var grpcChannel, out _))
+        if (!channel.IsSuccess(out var grpcChannel, out var error))
         {
-            return NexusResult.Fail<NexusGraphEngineServiceClient>(
-                "NXS_URI_CONNECT_FAILED", "NXS_URI");
+            return NexusResult.Fail<NexusGraphEngineServiceClient>(error);
         }
 
         return Result.Success(new NexusGraphEngineServiceClient(grpcChannel!));

@@ -1,6 +1,7 @@
 namespace Lorrovex.Nexus.Wire.Clients.Tests;
 
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
 using Lorrovex.Nexus.Wire.Contracts;
@@ -160,9 +161,25 @@ public sealed class DocumentJobTests(StandInServer server)
             }
         });
 
-        db.Dispose();
         Assert.Equal(["insert a", "replace a", "delete a", "insert b"], changes.Select(c => $"{c.Operation} {c.DocumentId}"));
         Assert.True(changes[3].TimestampUtc > DateTimeOffset.UtcNow.AddMinutes(-1));
+
+        // Breaking out of the feed, with no cancel, ends the server's call while the channel stays open.
+        var feedEnded = new TaskCompletionSource();
+        using var requests = new ActivityListener
+        {
+            ShouldListenTo = source => source.Name == "Microsoft.AspNetCore",
+            Sample = (ref ActivityCreationOptions<ActivityContext> _) => ActivitySamplingResult.AllData,
+            ActivityStopped = a => { if (a.GetTagItem("grpc.method") is string m && m.EndsWith("/SubscribeChangeFeed")) feedEnded.TrySetResult(); },
+        };
+        ActivitySource.AddActivityListener(requests);
+        await foreach (var change in db.SubscribeChangeFeedAsync("feed"))
+        {
+            break;
+        }
+
+        await feedEnded.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        db.Dispose();
     }
 
     [Fact]
