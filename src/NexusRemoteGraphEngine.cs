@@ -509,7 +509,7 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
 
     /// <summary>
     /// The cancellation token is passed to the call options, so cancelling aborts the RPC and
-    /// surfaces through the RpcException handler as a failed Result.
+    /// throws OperationCanceledException to the caller.
     /// </summary>
     public Result<GraphTabularQuerySnapshot> ExecuteNativeAlgo(string databaseName, GraphNativeAlgoRequest request, CancellationToken cancellationToken = default(CancellationToken))
     {

@@ -238,8 +238,8 @@ public sealed class NexusRemoteVectorEngine : IVectorEngineWirePort, IDisposable
         }
         catch (RpcException rpc)
         {
-            // Only the status detail is kept, not the status code, so a cancelled call and a
-            // server error with equal detail text give the same failure message.
+            // Only the status detail is kept, not the status code, so two failures with different
+            // codes and equal detail text give the same failure message.
             return NexusResult.Fail<TResult>($"NXS_WIRE: {rpc.Status.Detail}", "NXS_WIRE");
         }
         catch (InvalidOperationException ex)
