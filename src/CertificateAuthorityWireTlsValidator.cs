@@ -8,7 +8,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Lorrovex.Nexus.Abstractions;
 
-/// <summary>Sprint 0024 OCP-003 — preflight: loads PEM CA file readable; treats optional allowlist exactly like <see cref="AllowlistWireTlsValidator"/>.</summary>
+/// <summary>Preflight: loads PEM CA file readable; treats optional allowlist exactly like <see cref="AllowlistWireTlsValidator"/>.</summary>
 public sealed class CertificateAuthorityWireTlsValidator : INexusWireTlsValidator
 {
     readonly string _caPemFilePath;

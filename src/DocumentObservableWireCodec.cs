@@ -4,7 +4,7 @@ using System;
 using LorrovexDocs;
 using Lorrovex.Nexus.Wire.V1;
 
-/// <summary>Sprint 0145 — protobuf codec for notices emitted by LorrovexDocs commit / persistence wrapper notifications.</summary>
+/// <summary>Protobuf codec for notices emitted by LorrovexDocs commit / persistence wrapper notifications.</summary>
 internal static class DocumentObservableWireCodec
 {
     internal static LorrovexDocsCommitNotice FromWire(DocumentCommitNoticeWire wire) => new(

@@ -5,7 +5,7 @@ using System.Globalization;
 using LorrovexDocs;
 using Lorrovex.Nexus.Wire.V1;
 
-/// <summary>Sprint 0129 — parse curated indexed-field query prefixes into protobuf oneof variants.</summary>
+/// <summary>Parses curated indexed-field query prefixes into protobuf oneof variants.</summary>
 internal static class DocumentWireIndexedQueryCodec
 {
     internal static DocumentIndexedFieldQueryWire ToWire(LorrovexIndexedFieldQuery query) =>

@@ -12,7 +12,7 @@ using Lorrovex.Nexus.Wire.V1;
 using Robotico.Result;
 using Robotico.Result.Errors;
 
-/// <summary>Sprint 0130 — thin native journal replication tail client (gRPC server streaming).</summary>
+/// <summary>Thin native journal replication tail client (gRPC server streaming).</summary>
 public sealed class GrpcRemoteJournalReplicationLog : IDocumentReplicationCommitReader, IDisposable
 {
     NexusDocumentReplicationService.NexusDocumentReplicationServiceClient _client;

@@ -12,7 +12,7 @@ using Robotico.Result;
 using Robotico.Result.Errors;
 
 /// <summary>
-/// Sprint 0116 — thin native <see cref="IRelationalReplicationFrameReader"/> over server-streaming gRPC.
+/// Thin native <see cref="IRelationalReplicationFrameReader"/> over server-streaming gRPC.
 /// </summary>
 public sealed class GrpcRemoteReplicationLog : IRelationalReplicationFrameReader, IDisposable
 {
