@@ -55,7 +55,7 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
     /// </summary>
     public Result<GraphDatabaseCatalogSnapshot> GetDatabaseCatalog(string databaseName)
     {
-        return InvokeWithAmbientDatabase<GraphDatabaseCatalogSnapshot>(databaseName, delegate
+        return InvokeWithAmbientDatabase<GraphDatabaseCatalogSnapshot>(databaseName, () =>
         {
             GraphGetCatalogSnapshotRequest request = new GraphGetCatalogSnapshotRequest();
             GraphGetCatalogSnapshotResponse response = _client.GetCatalogSnapshot(request);
@@ -64,18 +64,13 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
                 return Result.Error<GraphDatabaseCatalogSnapshot>(err!);
             }
 
-            string dbName = databaseName;
-            ulong lastCommitted = response.LastCommittedTxnId;
-            int aliveV = response.AliveVertexCount;
-            long aliveE = response.AliveEdgeCount;
             List<string> labels = new List<string>();
             labels.AddRange(from l in response.Labels
                 select l.LabelName);
-            IReadOnlyList<string> labelImmutable = labels.AsReadOnly();
             List<string> edgeTypes = new List<string>();
             edgeTypes.AddRange(from e in response.EdgeTypes
                 select e.EdgeTypeName);
-            return Result.Success(new GraphDatabaseCatalogSnapshot(dbName, lastCommitted, aliveV, aliveE, labelImmutable, edgeTypes.AsReadOnly()));
+            return Result.Success(new GraphDatabaseCatalogSnapshot(databaseName, response.LastCommittedTxnId, response.AliveVertexCount, response.AliveEdgeCount, labels.AsReadOnly(), edgeTypes.AsReadOnly()));
         });
     }
 
@@ -84,7 +79,7 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
     /// </summary>
     public Result<int> CountVertices(string databaseName)
     {
-        return InvokeWithAmbientDatabase<int>(databaseName, delegate
+        return InvokeWithAmbientDatabase<int>(databaseName, () =>
         {
             GraphTryCountVerticesRequest request = new GraphTryCountVerticesRequest();
             GraphTryCountVerticesResponse response = _client.TryCountVertices(request);
@@ -99,7 +94,7 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
 
     public Result<long> CountEdges(string databaseName)
     {
-        return InvokeWithAmbientDatabase<long>(databaseName, delegate
+        return InvokeWithAmbientDatabase<long>(databaseName, () =>
         {
             GraphTryCountEdgesRequest request = new GraphTryCountEdgesRequest();
             GraphTryCountEdgesResponse response = _client.TryCountEdges(request);
@@ -117,27 +112,25 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
     /// </summary>
     public Result RegisterLabel(string databaseName, string labelName)
     {
-        return InvokeWithAmbientDatabase(databaseName, delegate
+        return InvokeWithAmbientDatabase(databaseName, () =>
         {
             GraphRegisterLabelRequest request = new GraphRegisterLabelRequest
             {
                 LabelName = labelName
             };
-            NexusStatus status = _client.RegisterLabel(request).Status;
-            return ToResult(status);
+            return ToResult(_client.RegisterLabel(request).Status);
         });
     }
 
     public Result RegisterEdgeType(string databaseName, string edgeTypeName)
     {
-        return InvokeWithAmbientDatabase(databaseName, delegate
+        return InvokeWithAmbientDatabase(databaseName, () =>
         {
             GraphRegisterEdgeTypeRequest request = new GraphRegisterEdgeTypeRequest
             {
                 EdgeTypeName = edgeTypeName
             };
-            NexusStatus status = _client.RegisterEdgeType(request).Status;
-            return ToResult(status);
+            return ToResult(_client.RegisterEdgeType(request).Status);
         });
     }
 
@@ -147,7 +140,7 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
     /// </summary>
     public Result<ulong> UpsertVertex(string databaseName, ulong vertexId, IReadOnlyList<string> labelNames)
     {
-        return InvokeWithAmbientDatabase<ulong>(databaseName, delegate
+        return InvokeWithAmbientDatabase<ulong>(databaseName, () =>
         {
             GraphUpsertVertexRequest request = new GraphUpsertVertexRequest
             {
@@ -167,7 +160,7 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
 
     public Result<ulong> DeleteVertex(string databaseName, ulong vertexId)
     {
-        return InvokeWithAmbientDatabase<ulong>(databaseName, delegate
+        return InvokeWithAmbientDatabase<ulong>(databaseName, () =>
         {
             GraphDeleteVertexRequest request = new GraphDeleteVertexRequest
             {
@@ -185,7 +178,7 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
 
     public Result<ulong> UpsertEdge(string databaseName, ulong sourceVertexId, ulong targetVertexId, string edgeTypeName)
     {
-        return InvokeWithAmbientDatabase<ulong>(databaseName, delegate
+        return InvokeWithAmbientDatabase<ulong>(databaseName, () =>
         {
             GraphUpsertEdgeRequest request = new GraphUpsertEdgeRequest
             {
@@ -205,7 +198,7 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
 
     public Result<ulong> DeleteEdge(string databaseName, ulong sourceVertexId, ulong targetVertexId, string edgeTypeName)
     {
-        return InvokeWithAmbientDatabase<ulong>(databaseName, delegate
+        return InvokeWithAmbientDatabase<ulong>(databaseName, () =>
         {
             GraphDeleteEdgeRequest request = new GraphDeleteEdgeRequest
             {
@@ -229,7 +222,7 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
     /// </summary>
     public Result<GraphNeighborhoodSnapshot> BreadthFirst(string databaseName, ulong startVertexId, int? maxDepth, string? edgeTypeName)
     {
-        return InvokeWithAmbientDatabase<GraphNeighborhoodSnapshot>(databaseName, delegate
+        return InvokeWithAmbientDatabase<GraphNeighborhoodSnapshot>(databaseName, () =>
         {
             GraphBreadthFirstRequest request = new GraphBreadthFirstRequest
             {
@@ -263,7 +256,7 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
     /// </summary>
     public Result<GraphVertexListSnapshot> ListVerticesByLabel(string databaseName, string labelName, int skip, int limit)
     {
-        return InvokeWithAmbientDatabase<GraphVertexListSnapshot>(databaseName, delegate
+        return InvokeWithAmbientDatabase<GraphVertexListSnapshot>(databaseName, () =>
         {
             GraphListVerticesByLabelRequest request = new GraphListVerticesByLabelRequest
             {
@@ -277,21 +270,16 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
                 return Result.Error<GraphVertexListSnapshot>(err!);
             }
 
-            string dbName = databaseName;
-            string lbl = response.LabelName;
-            int total = response.TotalMatching;
-            int sk = response.Skip;
-            int lim = response.Limit;
             List<GraphVertexListEntry> entries = new List<GraphVertexListEntry>();
             entries.AddRange(from v in response.Vertices
                 select new GraphVertexListEntry(v.VertexId, v.LabelNames));
-            return Result.Success(new GraphVertexListSnapshot(dbName, lbl, total, sk, lim, entries.AsReadOnly()));
+            return Result.Success(new GraphVertexListSnapshot(databaseName, response.LabelName, response.TotalMatching, response.Skip, response.Limit, entries.AsReadOnly()));
         });
     }
 
     public Result<GraphEdgeListSnapshot> ListEdgesByType(string databaseName, string edgeTypeName, int skip, int limit)
     {
-        return InvokeWithAmbientDatabase<GraphEdgeListSnapshot>(databaseName, delegate
+        return InvokeWithAmbientDatabase<GraphEdgeListSnapshot>(databaseName, () =>
         {
             GraphListEdgesByTypeRequest request = new GraphListEdgesByTypeRequest
             {
@@ -305,15 +293,10 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
                 return Result.Error<GraphEdgeListSnapshot>(err!);
             }
 
-            string dbName = databaseName;
-            string typeName = response.EdgeTypeName;
-            int total = response.TotalMatching;
-            int sk = response.Skip;
-            int lim = response.Limit;
             List<GraphEdgeListEntry> entries = new List<GraphEdgeListEntry>();
             entries.AddRange(from e in response.Edges
                 select new GraphEdgeListEntry(e.SourceVertexId, e.TargetVertexId, e.EdgeTypeName));
-            return Result.Success(new GraphEdgeListSnapshot(dbName, typeName, total, sk, lim, entries.AsReadOnly()));
+            return Result.Success(new GraphEdgeListSnapshot(databaseName, response.EdgeTypeName, response.TotalMatching, response.Skip, response.Limit, entries.AsReadOnly()));
         });
     }
 
@@ -322,7 +305,7 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
     /// </summary>
     public Result<GraphEdgeSchemaSnapshot> GetEdgeSchema(string databaseName, string edgeTypeName)
     {
-        return InvokeWithAmbientDatabase<GraphEdgeSchemaSnapshot>(databaseName, delegate
+        return InvokeWithAmbientDatabase<GraphEdgeSchemaSnapshot>(databaseName, () =>
         {
             GraphGetEdgeSchemaRequest request = new GraphGetEdgeSchemaRequest
             {
@@ -339,7 +322,7 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
     /// </summary>
     public Result<GraphEdgeSchemaSnapshot> PutEdgeSchema(string databaseName, string edgeTypeName, GraphLabelSchemaDefinition definition)
     {
-        return InvokeWithAmbientDatabase<GraphEdgeSchemaSnapshot>(databaseName, delegate
+        return InvokeWithAmbientDatabase<GraphEdgeSchemaSnapshot>(databaseName, () =>
         {
             GraphPutEdgeSchemaRequest request = ToPutEdgeSchemaRequest(edgeTypeName, definition);
             GraphGetEdgeSchemaResponse response = _client.PutEdgeSchema(request);
@@ -349,7 +332,7 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
 
     public Result<GraphEdgeDetailSnapshot> GetEdge(string databaseName, ulong sourceVertexId, ulong targetVertexId, string edgeTypeName)
     {
-        return InvokeWithAmbientDatabase<GraphEdgeDetailSnapshot>(databaseName, delegate
+        return InvokeWithAmbientDatabase<GraphEdgeDetailSnapshot>(databaseName, () =>
         {
             GraphGetEdgeRequest request = new GraphGetEdgeRequest
             {
@@ -363,23 +346,19 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
                 return Result.Error<GraphEdgeDetailSnapshot>(err!);
             }
 
-            string dbName = databaseName;
-            ulong source = response.SourceVertexId;
-            ulong target = response.TargetVertexId;
-            string typeName = response.EdgeTypeName;
             // SchemaVersion is only meaningful when HasSchemaVersion is set, so an absent version
             // becomes null instead of zero.
-            uint? schemaVer = ((!response.HasSchemaVersion) ? ((uint?)null) : new uint?(response.SchemaVersion));
+            uint? schemaVersion = response.HasSchemaVersion ? response.SchemaVersion : null;
             List<GraphPropertyCellValue> cells = new List<GraphPropertyCellValue>();
             cells.AddRange(from p in response.Properties
                 select new GraphPropertyCellValue(p.Name, p.WireType, p.Value));
-            return Result.Success(new GraphEdgeDetailSnapshot(dbName, source, target, typeName, schemaVer, cells.AsReadOnly()));
+            return Result.Success(new GraphEdgeDetailSnapshot(databaseName, response.SourceVertexId, response.TargetVertexId, response.EdgeTypeName, schemaVersion, cells.AsReadOnly()));
         });
     }
 
     public Result<ulong> UpsertEdgeCells(string databaseName, ulong sourceVertexId, ulong targetVertexId, string edgeTypeName, IReadOnlyList<GraphPropertyCellValue> cells)
     {
-        return InvokeWithAmbientDatabase<ulong>(databaseName, delegate
+        return InvokeWithAmbientDatabase<ulong>(databaseName, () =>
         {
             GraphUpsertEdgeCellsRequest request = new GraphUpsertEdgeCellsRequest
             {
@@ -394,7 +373,7 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
                     // reject null; the server therefore cannot tell null from empty here.
                     Name = c.Name,
                     WireType = c.WireType,
-                    Value = (c.Value ?? string.Empty)
+                    Value = c.Value ?? string.Empty
                 });
             GraphUpsertEdgeResponse response = _client.UpsertEdgeCells(request);
             if (!IsOk(response.Status, out IError? err))
@@ -408,7 +387,7 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
 
     public Result<GraphVacuumSnapshot> Vacuum(string databaseName)
     {
-        return InvokeWithAmbientDatabase<GraphVacuumSnapshot>(databaseName, delegate
+        return InvokeWithAmbientDatabase<GraphVacuumSnapshot>(databaseName, () =>
         {
             GraphVacuumRequest request = new GraphVacuumRequest();
             GraphVacuumResponse response = _client.Vacuum(request);
@@ -423,7 +402,7 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
 
     public Result<GraphLabelSchemaSnapshot> GetLabelSchema(string databaseName, string labelName)
     {
-        return InvokeWithAmbientDatabase<GraphLabelSchemaSnapshot>(databaseName, delegate
+        return InvokeWithAmbientDatabase<GraphLabelSchemaSnapshot>(databaseName, () =>
         {
             GraphGetLabelSchemaRequest request = new GraphGetLabelSchemaRequest
             {
@@ -436,7 +415,7 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
 
     public Result<GraphLabelSchemaSnapshot> PutLabelSchema(string databaseName, string labelName, GraphLabelSchemaDefinition definition)
     {
-        return InvokeWithAmbientDatabase<GraphLabelSchemaSnapshot>(databaseName, delegate
+        return InvokeWithAmbientDatabase<GraphLabelSchemaSnapshot>(databaseName, () =>
         {
             GraphPutLabelSchemaRequest request = ToPutSchemaRequest(labelName, definition);
             GraphGetLabelSchemaResponse response = _client.PutLabelSchema(request);
@@ -449,7 +428,7 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
     /// </summary>
     public Result<GraphVertexDetailSnapshot> GetVertex(string databaseName, ulong vertexId, string? primaryLabelName)
     {
-        return InvokeWithAmbientDatabase<GraphVertexDetailSnapshot>(databaseName, delegate
+        return InvokeWithAmbientDatabase<GraphVertexDetailSnapshot>(databaseName, () =>
         {
             GraphGetVertexRequest request = new GraphGetVertexRequest
             {
@@ -466,23 +445,20 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
                 return Result.Error<GraphVertexDetailSnapshot>(err!);
             }
 
-            string dbName = databaseName;
-            ulong vid = response.VertexId;
-            IReadOnlyList<string> labels = response.LabelNames;
             // A missing primary label becomes null rather than the empty string a protobuf default
             // would give.
-            string? primary = (response.HasPrimaryLabel ? response.PrimaryLabel : null);
-            uint? schemaVer = ((!response.HasSchemaVersion) ? ((uint?)null) : new uint?(response.SchemaVersion));
+            string? primary = response.HasPrimaryLabel ? response.PrimaryLabel : null;
+            uint? schemaVersion = response.HasSchemaVersion ? response.SchemaVersion : null;
             List<GraphPropertyCellValue> cells = new List<GraphPropertyCellValue>();
             cells.AddRange(from p in response.Properties
                 select new GraphPropertyCellValue(p.Name, p.WireType, p.Value));
-            return Result.Success(new GraphVertexDetailSnapshot(dbName, vid, labels, primary, schemaVer, cells.AsReadOnly()));
+            return Result.Success(new GraphVertexDetailSnapshot(databaseName, response.VertexId, response.LabelNames, primary, schemaVersion, cells.AsReadOnly()));
         });
     }
 
     public Result<ulong> UpsertVertexCells(string databaseName, ulong vertexId, IReadOnlyList<string> labelNames, IReadOnlyList<GraphPropertyCellValue> cells)
     {
-        return InvokeWithAmbientDatabase<ulong>(databaseName, delegate
+        return InvokeWithAmbientDatabase<ulong>(databaseName, () =>
         {
             GraphUpsertVertexCellsRequest request = new GraphUpsertVertexCellsRequest
             {
@@ -495,7 +471,7 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
                     // Null values become empty strings here as in the edge cell write.
                     Name = c.Name,
                     WireType = c.WireType,
-                    Value = (c.Value ?? string.Empty)
+                    Value = c.Value ?? string.Empty
                 });
             GraphUpsertVertexResponse response = _client.UpsertVertexCells(request);
             if (!IsOk(response.Status, out IError? err))
@@ -511,9 +487,9 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
     /// The cancellation token is passed to the call options, so cancelling aborts the RPC and
     /// throws OperationCanceledException to the caller.
     /// </summary>
-    public Result<GraphTabularQuerySnapshot> ExecuteNativeAlgo(string databaseName, GraphNativeAlgoRequest request, CancellationToken cancellationToken = default(CancellationToken))
+    public Result<GraphTabularQuerySnapshot> ExecuteNativeAlgo(string databaseName, GraphNativeAlgoRequest request, CancellationToken cancellationToken = default)
     {
-        return InvokeWithAmbientDatabase<GraphTabularQuerySnapshot>(databaseName, delegate
+        return InvokeWithAmbientDatabase<GraphTabularQuerySnapshot>(databaseName, () =>
         {
             GraphRunNativeQueryRequest query = new GraphRunNativeQueryRequest
             {
@@ -543,45 +519,45 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
 
             // The native response is passed whole because its column list is converted separately
             // from the query responses.
-            GraphRunNativeQueryResponse response = _client.RunNativeQuery(query, new CallOptions(default(Metadata), null, cancellationToken));
+            GraphRunNativeQueryResponse response = _client.RunNativeQuery(query, new CallOptions(cancellationToken: cancellationToken));
             return ToTabularQuerySnapshot(response.Status, response.Mode, response.ElapsedMilliseconds, response);
         });
     }
 
-    public Result<GraphTabularQuerySnapshot> ExecuteCypher(string databaseName, string cypher, CancellationToken cancellationToken = default(CancellationToken))
+    public Result<GraphTabularQuerySnapshot> ExecuteCypher(string databaseName, string cypher, CancellationToken cancellationToken = default)
     {
-        return InvokeWithAmbientDatabase<GraphTabularQuerySnapshot>(databaseName, delegate
+        return InvokeWithAmbientDatabase<GraphTabularQuerySnapshot>(databaseName, () =>
         {
             GraphRunCypherQueryResponse response = _client.RunCypherQuery(new GraphRunCypherQueryRequest
             {
                 Cypher = cypher
-            }, new CallOptions(default(Metadata), null, cancellationToken));
+            }, new CallOptions(cancellationToken: cancellationToken));
             return ToTabularQuerySnapshot(response.Status, response.Mode, response.ElapsedMilliseconds, response.Columns, response.Rows);
         });
     }
 
-    public Result<GraphTabularQuerySnapshot> ExecuteGremlin(string databaseName, string gremlin, CancellationToken cancellationToken = default(CancellationToken))
+    public Result<GraphTabularQuerySnapshot> ExecuteGremlin(string databaseName, string gremlin, CancellationToken cancellationToken = default)
     {
-        return InvokeWithAmbientDatabase<GraphTabularQuerySnapshot>(databaseName, delegate
+        return InvokeWithAmbientDatabase<GraphTabularQuerySnapshot>(databaseName, () =>
         {
             // Gremlin and SPARQL responses share the Cypher response message, so all three convert
             // the same way.
             GraphRunCypherQueryResponse response = _client.RunGremlinQuery(new GraphRunGremlinQueryRequest
             {
                 Gremlin = gremlin
-            }, new CallOptions(default(Metadata), null, cancellationToken));
+            }, new CallOptions(cancellationToken: cancellationToken));
             return ToTabularQuerySnapshot(response.Status, response.Mode, response.ElapsedMilliseconds, response.Columns, response.Rows);
         });
     }
 
-    public Result<GraphTabularQuerySnapshot> ExecuteSparql(string databaseName, string sparql, CancellationToken cancellationToken = default(CancellationToken))
+    public Result<GraphTabularQuerySnapshot> ExecuteSparql(string databaseName, string sparql, CancellationToken cancellationToken = default)
     {
-        return InvokeWithAmbientDatabase<GraphTabularQuerySnapshot>(databaseName, delegate
+        return InvokeWithAmbientDatabase<GraphTabularQuerySnapshot>(databaseName, () =>
         {
             GraphRunCypherQueryResponse response = _client.RunSparqlQuery(new GraphRunSparqlQueryRequest
             {
                 Sparql = sparql
-            }, new CallOptions(default(Metadata), null, cancellationToken));
+            }, new CallOptions(cancellationToken: cancellationToken));
             return ToTabularQuerySnapshot(response.Status, response.Mode, response.ElapsedMilliseconds, response.Columns, response.Rows);
         });
     }
@@ -654,21 +630,14 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
             return Result.Error<GraphLabelSchemaSnapshot>(err!);
         }
 
-        string dbName = databaseName;
-        string label = response.LabelName;
-        uint version = response.SchemaVersion;
-        bool has = response.HasSchema;
         List<GraphLabelSchemaField> fields = new List<GraphLabelSchemaField>();
         fields.AddRange(from f in response.Fields
             select new GraphLabelSchemaField(f.Name, f.WireType, (ushort)f.Ordinal, f.Nullable, f.IsPrimaryKey, f.Indexed));
-        IReadOnlyList<GraphLabelSchemaField> fieldImmutable = fields.AsReadOnly();
         List<GraphLabelSchemaIndex> indexes = new List<GraphLabelSchemaIndex>();
         indexes.AddRange(from i in response.Indexes
             select new GraphLabelSchemaIndex(i.IsUnique, (from o in i.FieldOrdinals
                 select (ushort)o).ToList().AsReadOnly()));
-        IReadOnlyList<GraphLabelSchemaIndex> idxImmutable = indexes.AsReadOnly();
-        string? preview = response.NativePreview;
-        return Result.Success(new GraphLabelSchemaSnapshot(dbName, label, version, has, fieldImmutable, idxImmutable, preview));
+        return Result.Success(new GraphLabelSchemaSnapshot(databaseName, response.LabelName, response.SchemaVersion, response.HasSchema, fields.AsReadOnly(), indexes.AsReadOnly(), response.NativePreview));
     }
 
     private static Result<GraphEdgeSchemaSnapshot> ToEdgeSchemaSnapshot(string databaseName, GraphGetEdgeSchemaResponse response)
@@ -678,21 +647,14 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
             return Result.Error<GraphEdgeSchemaSnapshot>(err!);
         }
 
-        string dbName = databaseName;
-        string edgeTypeName = response.EdgeTypeName;
-        uint version = response.SchemaVersion;
-        bool has = response.HasSchema;
         List<GraphLabelSchemaField> fields = new List<GraphLabelSchemaField>();
         fields.AddRange(from f in response.Fields
             select new GraphLabelSchemaField(f.Name, f.WireType, (ushort)f.Ordinal, f.Nullable, f.IsPrimaryKey, f.Indexed));
-        IReadOnlyList<GraphLabelSchemaField> fieldImmutable = fields.AsReadOnly();
         List<GraphLabelSchemaIndex> indexes = new List<GraphLabelSchemaIndex>();
         indexes.AddRange(from i in response.Indexes
             select new GraphLabelSchemaIndex(i.IsUnique, (from o in i.FieldOrdinals
                 select (ushort)o).ToList().AsReadOnly()));
-        IReadOnlyList<GraphLabelSchemaIndex> idxImmutable = indexes.AsReadOnly();
-        string? preview = response.NativePreview;
-        return Result.Success(new GraphEdgeSchemaSnapshot(dbName, edgeTypeName, version, has, fieldImmutable, idxImmutable, preview));
+        return Result.Success(new GraphEdgeSchemaSnapshot(databaseName, response.EdgeTypeName, response.SchemaVersion, response.HasSchema, fields.AsReadOnly(), indexes.AsReadOnly(), response.NativePreview));
     }
 
     /// <summary>
@@ -787,7 +749,7 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
                 // CellIsNull is read at the same index as Cells, so every row must carry one flag
                 // per cell; a shorter flag list throws here, and that is caught by the ambient
                 // wrapper as an InvalidOperationException only if the collection raises that type.
-                cells.Add((row.CellIsNull[i] ? null : row.Cells[i]));
+                cells.Add(row.CellIsNull[i] ? null : row.Cells[i]);
             }
 
             list.Add(cells);
@@ -813,7 +775,7 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
             List<string?> cells = new List<string?>(row.Cells.Count);
             for (int i = 0; i < row.Cells.Count; i++)
             {
-                cells.Add((row.CellIsNull[i] ? null : row.Cells[i]));
+                cells.Add(row.CellIsNull[i] ? null : row.Cells[i]);
             }
 
             list.Add(cells);

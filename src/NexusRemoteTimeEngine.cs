@@ -160,13 +160,12 @@ public sealed class NexusRemoteTimeEngine : ITimeEngineWirePort, IDisposable
     {
         return InvokeWithAmbientDatabase(databaseName, () =>
         {
-            NexusStatus status = _client.AppendSample(new TimeAppendSampleRequest
+            return ToResult(_client.AppendSample(new TimeAppendSampleRequest
             {
                 SeriesId = seriesId,
                 TimestampUnixNanos = timestampUnixNanos,
                 Value = value
-            }).Status;
-            return ToResult(status);
+            }).Status);
         });
     }
 
