@@ -40,17 +40,17 @@ public sealed class NexusDocumentEngineWireClient : IDocumentEngineWirePort
         var parsed = NexusConnectionUri.TryParse(connectionUri);
         // A malformed URI is rejected here, before any channel is opened, so nothing needs
         // disposing on this path.
-        if (!parsed.IsSuccess(out var p, out var err))
+        if (!parsed.IsSuccess(out var uri, out var err))
             return NexusResult.Fail<NexusDocumentEngineWireClient>(err);
         // The scheme must match exactly, with ordinal case, so a URI meant for another plane
         // (relational, graph, time, vector) fails here and never reaches the document service.
-        if (!string.Equals(p.Scheme, "nexus+document", StringComparison.Ordinal))
+        if (!string.Equals(uri.Scheme, "nexus+document", StringComparison.Ordinal))
             return NexusResult.Fail<NexusDocumentEngineWireClient>(
-                $"NXS_VIEW_SCHEME: expected {"nexus+document"}, got '{p.Scheme}'", "NXS_VIEW");
+                $"NXS_VIEW_SCHEME: expected nexus+document, got '{uri.Scheme}'", "NXS_VIEW");
 
-        var ch = NexusWireClientFactory.ConnectChannel(p, material);
-        if (!ch.IsSuccess(out var channel, out var ce))
-            return NexusResult.Fail<NexusDocumentEngineWireClient>(ce);
+        var channelResult = NexusWireClientFactory.ConnectChannel(uri, material);
+        if (!channelResult.IsSuccess(out var channel, out var connectError))
+            return NexusResult.Fail<NexusDocumentEngineWireClient>(connectError);
 
         var client = new NexusDocumentEngineService.NexusDocumentEngineServiceClient(channel);
         try
@@ -69,7 +69,7 @@ public sealed class NexusDocumentEngineWireClient : IDocumentEngineWirePort
             // A blank or missing engine version becomes "unknown", so WireEngineVersion is never
             // empty or whitespace.
             var version = string.IsNullOrWhiteSpace(ping.EngineVersion) ? "unknown" : ping.EngineVersion;
-            return Result.Success(new NexusDocumentEngineWireClient(channel, client, p.Database, version));
+            return Result.Success(new NexusDocumentEngineWireClient(channel, client, uri.Database, version));
         }
         catch (RpcException ex)
         {

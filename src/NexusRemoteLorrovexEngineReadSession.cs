@@ -237,8 +237,8 @@ public sealed class NexusRemoteLorrovexEngineReadSession : ILorrovexEngineReadSe
       // session's own snapshot id is used, opening one if needed.
       if (snapshotTxnId != 0)
       {
-         var snapRid = EnsureServerSnapshot();
-         if (!snapRid.IsSuccess(out snapTid, out var errExplicit))
+         var snapR = EnsureServerSnapshot();
+         if (!snapR.IsSuccess(out snapTid, out var errExplicit))
             return NexusResult.Fail<LorrovexRowRecord>(errExplicit!);
       }
       else if (_serverSnapshotTxnId.HasValue)
@@ -277,8 +277,8 @@ public sealed class NexusRemoteLorrovexEngineReadSession : ILorrovexEngineReadSe
       // snapshot, 0 reuses an open one or lets the server decide.
       if (snapshotTxnId != 0)
       {
-         var snapRid = EnsureServerSnapshot();
-         if (!snapRid.IsSuccess(out snapTid, out var errExplicit))
+         var snapR = EnsureServerSnapshot();
+         if (!snapR.IsSuccess(out snapTid, out var errExplicit))
             return NexusResult.Fail<ImmutableArray<LorrovexRowRecord>>(errExplicit!);
       }
       else if (_serverSnapshotTxnId.HasValue)

@@ -32,23 +32,23 @@ public sealed class NexusRemoteLorrovexRelationalHost : IDisposable
         var parsed = NexusConnectionUri.TryParse(connectionUri);
         // A successful parse with a null value is also rejected, and a missing parse error falls
         // back to a fixed code.
-        if (!parsed.IsSuccess(out var np, out var parseError) || np is null)
+        if (!parsed.IsSuccess(out var uri, out var parseError) || uri is null)
             return NexusResult.Fail<NexusRemoteLorrovexRelationalHost>(parseError?.Message ?? "NXS_URI_INVALID", "NXS_URI");
 
         // The scheme comparison is ordinal and exact, so other casings are rejected.
-        if (np.Scheme != "nexus+relational")
+        if (uri.Scheme != "nexus+relational")
             return NexusResult.Fail<NexusRemoteLorrovexRelationalHost>(
                 "NXS_URI_UNSUPPORTED: relational host requires nexus+relational://",
                 "NXS_URI");
 
-        var ch = NexusWireClientFactory.ConnectChannel(np, material);
-        if (!ch.IsSuccess(out var channel, out var connectError) || channel is null)
+        var channelResult = NexusWireClientFactory.ConnectChannel(uri, material);
+        if (!channelResult.IsSuccess(out var channel, out var connectError) || channel is null)
             return NexusResult.Fail<NexusRemoteLorrovexRelationalHost>(connectError?.Message ?? "NXS_URI_CONNECT_FAILED", "NXS_URI");
 
         // The client shares the host's channel, so sessions and transactions made from it stop
         // working once the host is disposed.
         var client = new NexusRelationalEngineService.NexusRelationalEngineServiceClient(channel);
-        return Robotico.Result.Result.Success(new NexusRemoteLorrovexRelationalHost(channel, client));
+        return Result.Success(new NexusRemoteLorrovexRelationalHost(channel, client));
     }
 
     /// <summary>Read-only LorrovexDb snapshot backed by the remote host.</summary>
@@ -67,7 +67,7 @@ public sealed class NexusRemoteLorrovexRelationalHost : IDisposable
         }
 
         // The snapshot takes ownership of the session and the server sequence it began at.
-        return Robotico.Result.Result.Success(new LorrovexReadSnapshot(sess, seq, LorrovexReadIsolationLevel.SequentiallyConsistent));
+        return Result.Success(new LorrovexReadSnapshot(sess, seq, LorrovexReadIsolationLevel.SequentiallyConsistent));
     }
 
     /// <summary>Write transaction backed by the remote host.</summary>
@@ -76,7 +76,7 @@ public sealed class NexusRemoteLorrovexRelationalHost : IDisposable
         ObjectDisposedException.ThrowIf(_disposed, this);
         // Unlike the read path, no begin call goes to the server here, so an unreachable host
         // surfaces only when the transaction is used.
-        return Robotico.Result.Result.Success(new LorrovexWriteTransaction(new NexusRemoteLorrovexEngineWriteSession(_client), 1, default));
+        return Result.Success(new LorrovexWriteTransaction(new NexusRemoteLorrovexEngineWriteSession(_client), 1, default));
     }
 
     /// <summary>Index point read through the wire read path (uses a dedicated read snapshot).</summary>
@@ -134,7 +134,7 @@ public sealed class NexusRemoteLorrovexRelationalHost : IDisposable
         // Only the exact status code "OK" counts as success; any other code, including an empty
         // one, becomes a failure carrying the server's message and code.
         return resp.Status.Code == "OK"
-            ? Robotico.Result.Result.Success()
+            ? Result.Success()
             : NexusResult.Fail(resp.Status.Message, resp.Status.Code);
     }
 
