@@ -57,8 +57,7 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
     {
         return InvokeWithAmbientDatabase<GraphDatabaseCatalogSnapshot>(databaseName, () =>
         {
-            GraphGetCatalogSnapshotRequest request = new GraphGetCatalogSnapshotRequest();
-            GraphGetCatalogSnapshotResponse response = _client.GetCatalogSnapshot(request);
+            GraphGetCatalogSnapshotResponse response = _client.GetCatalogSnapshot(new GraphGetCatalogSnapshotRequest());
             if (!IsOk(response.Status, out IError? err))
             {
                 return Result.Error<GraphDatabaseCatalogSnapshot>(err!);
@@ -81,8 +80,7 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
     {
         return InvokeWithAmbientDatabase<int>(databaseName, () =>
         {
-            GraphTryCountVerticesRequest request = new GraphTryCountVerticesRequest();
-            GraphTryCountVerticesResponse response = _client.TryCountVertices(request);
+            GraphTryCountVerticesResponse response = _client.TryCountVertices(new GraphTryCountVerticesRequest());
             if (!IsOk(response.Status, out IError? err))
             {
                 return Result.Error<int>(err!);
@@ -96,8 +94,7 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
     {
         return InvokeWithAmbientDatabase<long>(databaseName, () =>
         {
-            GraphTryCountEdgesRequest request = new GraphTryCountEdgesRequest();
-            GraphTryCountEdgesResponse response = _client.TryCountEdges(request);
+            GraphTryCountEdgesResponse response = _client.TryCountEdges(new GraphTryCountEdgesRequest());
             if (!IsOk(response.Status, out IError? err))
             {
                 return Result.Error<long>(err!);
@@ -389,8 +386,7 @@ public sealed class NexusRemoteGraphEngine : IGraphEngineWirePort, IDisposable
     {
         return InvokeWithAmbientDatabase<GraphVacuumSnapshot>(databaseName, () =>
         {
-            GraphVacuumRequest request = new GraphVacuumRequest();
-            GraphVacuumResponse response = _client.Vacuum(request);
+            GraphVacuumResponse response = _client.Vacuum(new GraphVacuumRequest());
             if (!IsOk(response.Status, out IError? err))
             {
                 return Result.Error<GraphVacuumSnapshot>(err!);
